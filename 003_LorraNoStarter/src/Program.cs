@@ -129,7 +129,7 @@ namespace LorraNo.Starter
 
            InstallWorker worker = new InstallWorker(dlg);
            System.Threading.Thread thd = new System.Threading.Thread(worker.doInstall);
-           thd.Start();
+           dlg.Shown += delegate { thd.Start(); };
 
            dlg.ShowDialog();
         }

@@ -259,6 +259,13 @@ namespace CallaVan
 
         public static void writeLog(string dir, string msg)
         {
+            try
+            {
+                File.AppendAllText(dir + "install.log", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " " + msg + Environment.NewLine);
+            }
+            catch (Exception)
+            {
+            }
         }
     }
 }

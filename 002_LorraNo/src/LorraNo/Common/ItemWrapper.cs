@@ -46,7 +46,7 @@ namespace LorraNo.Common
             sb.Append(item.getSender().ToLower());
             sb.Append(item.getDateTime().ToFileTime());
             sb.Append(item.getSubject());
-            return Utils.calculateMD5Hash(sb.ToString());
+            return OLUtils.calculateMD5Hash(sb.ToString());
         }
 
         /// <summary>

@@ -377,7 +377,7 @@ public static String archiveMsgPathFromDateAndId(DateTime dt, String itemid, Str
 public static String attachmentDirFromDateAndId(DateTime dt, String itemid)
 {
     String subdir = dateTimeToArchivePath(dt);
-    String md5sum = LorraNo.Helpers.Utils.calculateMD5Hash(itemid);
+    String md5sum = calculateMD5Hash(itemid);
     return subdir + "\\" + md5sum;
 }
 /// <summary>

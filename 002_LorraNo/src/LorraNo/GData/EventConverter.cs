@@ -946,7 +946,7 @@ namespace LorraNo.GData
             addItemTimeComponent(item, buffer);
 
 
-            return Utils.calculateMD5Hash(buffer.ToString());
+            return OLUtils.calculateMD5Hash(buffer.ToString());
 
         }
 
@@ -997,7 +997,7 @@ namespace LorraNo.GData
         {
             StringBuilder buffer = entrySigMd5Buffer(entry);
 
-            return Utils.calculateMD5Hash(buffer.ToString());
+            return OLUtils.calculateMD5Hash(buffer.ToString());
         }
 
         /// <summary>
@@ -1051,7 +1051,7 @@ namespace LorraNo.GData
 
             StringBuilder buffer = entryMd5Buffer(entry);
 
-            return Utils.calculateMD5Hash(buffer.ToString());
+            return OLUtils.calculateMD5Hash(buffer.ToString());
         }
 
         #endregion

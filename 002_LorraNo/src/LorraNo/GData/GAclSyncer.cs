@@ -215,7 +215,7 @@ namespace LorraNo.GData
                     {
                         using (DBCatalog catalog = CatalogFactory.catalog())
                         {
-                            updateShareTo(catalog, contact.email, (int)Contact.ShareState.none);
+                            updateShareTo(catalog, contact.email, (int)Contact.ShareState.noShare);
                         }
                         continue;   
                     }
@@ -229,7 +229,7 @@ namespace LorraNo.GData
 
                     using (DBCatalog catalog = CatalogFactory.catalog())
                     {
-                        updateShareTo(catalog, contact.email, (int)Contact.ShareState.none);
+                        updateShareTo(catalog, contact.email, (int)Contact.ShareState.noShare);
                     }
                 }
             }

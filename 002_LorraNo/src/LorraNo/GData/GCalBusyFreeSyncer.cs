@@ -73,7 +73,7 @@ namespace LorraNo.GData
                     {
                         // With auto-share on, a contact newly found sharing with us is queued to
                         // be shared back, and the ACL sync is asked to run.
-                        if (autoShare && info.contact.sharedTo == Contact.ShareState.none)
+                        if (autoShare && info.contact.sharedTo == Contact.ShareState.noShare)
                         {
                             info.contact.sharedTo = Contact.ShareState.markedToShare;
                             m_ctl.syncAcls = true;
@@ -85,7 +85,7 @@ namespace LorraNo.GData
                     }
                 }else if (info.contact.sharedFrom == Contact.ShareState.shared)
                 {
-                    updateShareFrom(catalog, info.contact.email, (int)Contact.ShareState.none);
+                    updateShareFrom(catalog, info.contact.email, (int)Contact.ShareState.noShare);
                     GCalBusyFreeCache.instance.removeTimes(info.contact.gmail);
                 }
             }

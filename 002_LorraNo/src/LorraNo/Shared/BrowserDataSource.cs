@@ -45,7 +45,7 @@ namespace LorraNo.Shared
         [ComVisible(true)]
         public String getContacts()
         {
-            ContactFormatter sc = new ContactFormatter();
+            UniqueContactsFetcher sc = new UniqueContactsFetcher();
             using (DBCatalog catalog = CatalogFactory.catalog())
             {
                 catalog.fetch(sc, "select id, email,gmail,fname,lname, share_to,share_from,last_note from contact");      

@@ -156,7 +156,7 @@ namespace LorraNo.Shared
 
             // Each message's attachments go in a subfolder named by the MD5 of its message id.
             // This keeps equal file names from different mails apart.
-            String mid = Utils.calculateMD5Hash(wrapper.getMessageId());
+            String mid = OLUtils.calculateMD5Hash(wrapper.getMessageId());
             string path = archiveDirPathFromItem(wrapper) +
                 "\\" + mid;
             DirectoryInfo dir = new DirectoryInfo(path);

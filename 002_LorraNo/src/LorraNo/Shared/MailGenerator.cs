@@ -5,7 +5,6 @@ using Microsoft.Office.Interop.Outlook;
 
 using LorraNo;
 using LorraNo.Common;
-using LorraNo.Http;
 using LorraNo.Helpers;
 using LorraNo.Catalog;
 

@@ -2,6 +2,7 @@ using System;
 using Outlook = Microsoft.Office.Interop.Outlook;
 using System.Windows.Forms;
 
+using LorraNo.Catalog;
 using LorraNo.Common;
 using LorraNo.Helpers;
 
@@ -11,6 +12,12 @@ namespace LorraNo.Shared
     {
         Outlook.Explorer explorer;
         BrowserCmdSender cmdSender;
+
+        public MailSelectionHandler(Outlook.Explorer explorer, BrowserCmdSender cmdSender)
+        {
+            this.explorer = explorer;
+            this.cmdSender = cmdSender;
+        }
 
         /// <summary>
         /// Tell the web page when the user selects a new item on outlook.

@@ -35,6 +35,7 @@ namespace LorraNo.Shared
         private Thread m_gcalWorker;
         private Thread m_gBusyFreeWorker;
         private Thread m_lorraNoWorker;
+        private Thread m_contactWorker;
 
         private MasterSyncer()
         {
@@ -103,6 +104,10 @@ namespace LorraNo.Shared
             LorraNoSyncer srv = new LorraNoSyncer();
             m_lorraNoWorker = new Thread(srv.sync);
             m_lorraNoWorker.Start();
+
+            Ol2DBSyncer contactSyncer = new Ol2DBSyncer(m_session);
+            m_contactWorker = new Thread(contactSyncer.sync);
+            m_contactWorker.Start();
         }
 
         public void waitForDone()
@@ -124,6 +129,10 @@ namespace LorraNo.Shared
             if (m_lorraNoWorker != null)
             {
                 m_lorraNoWorker.Join();
+            }
+            if (m_contactWorker != null)
+            {
+                m_contactWorker.Join();
             }
         }
     }

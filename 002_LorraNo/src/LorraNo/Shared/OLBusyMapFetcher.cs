@@ -2,7 +2,6 @@ using System;
 using Outlook = Microsoft.Office.Interop.Outlook;
 
 using LorraNo.Catalog;
-using LorraNo.Http;
 using LorraNo.Common;
 using LorraNo.Helpers;
 

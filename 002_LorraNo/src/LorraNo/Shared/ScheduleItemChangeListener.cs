@@ -25,7 +25,7 @@ namespace LorraNo.Shared
             this.item = item;
             cmdSender = new BrowserCmdSender(targetBrowser);
 
-            lastAttendeesMd5 = Utils.calculateMD5Hash("");
+            lastAttendeesMd5 = OLUtils.calculateMD5Hash("");
             lastTimeMd5 = calculateTimeMd5();
         }
 
@@ -75,7 +75,7 @@ namespace LorraNo.Shared
                 }
             }
 
-            var md5come = Utils.calculateMD5Hash(buffer.ToString());
+            var md5come = OLUtils.calculateMD5Hash(buffer.ToString());
             // An empty list never counts as a change, so removing every attendee is not reported.
             if (count == 0 || md5come.Equals(lastAttendeesMd5))
             {
@@ -111,7 +111,7 @@ namespace LorraNo.Shared
             var md5come = item.Start.ToString()
                 + item.End.ToString()
                 + item.AllDayEvent.ToString();
-            return Utils.calculateMD5Hash(md5come);
+            return OLUtils.calculateMD5Hash(md5come);
         }
 
         private bool timesChanged()

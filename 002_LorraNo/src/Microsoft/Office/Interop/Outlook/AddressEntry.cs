@@ -9,7 +9,6 @@ namespace Microsoft.Office.Interop.Outlook
 	/// is reached by its DispId, so the ids must match Outlook's type library.
 	/// </summary>
 	[Guid("0006304B-0000-0000-C000-000000000046")]
-	[TypeIdentifier]
 	[ComImport]
 	public interface AddressEntry
 	{

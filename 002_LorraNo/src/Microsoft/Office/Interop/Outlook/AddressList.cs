@@ -7,7 +7,6 @@ namespace Microsoft.Office.Interop.Outlook
 	/// Declares only AddressEntries; calls go through DispId 256, so it must stay unchanged.
 	/// </summary>
 	[Guid("00063049-0000-0000-C000-000000000046")]
-	[TypeIdentifier]
 	[ComImport]
 	public interface AddressList
 	{

@@ -5,7 +5,6 @@ namespace Microsoft.Office.Interop.Outlook
 {
     
 	[Guid("00063007-0000-0000-C000-000000000046")]
-	[TypeIdentifier]
 	[ComImport]
 	public interface Attachment
 	{

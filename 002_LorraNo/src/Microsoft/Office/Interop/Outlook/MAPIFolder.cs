@@ -7,7 +7,6 @@ namespace Microsoft.Office.Interop.Outlook
 	/// A partial folder interface whose members are reached by DispId; the Guid and ids must match
 	/// Outlook's.
 	/// </summary>
-	[TypeIdentifier]
 	[Guid("00063006-0000-0000-C000-000000000046")]
 	[ComImport]
 	public interface MAPIFolder

@@ -5,7 +5,6 @@ namespace Microsoft.Office.Interop.Outlook
 	/// <summary>
 	/// Bit flags combined in DayOfWeekMask; Monday plus Friday is 2|32 = 34.
 	/// </summary>
-	[TypeIdentifier("00062fff-0000-0000-c000-000000000046", "Microsoft.Office.Interop.Outlook.OlDaysOfWeek")]
 	public enum OlDaysOfWeek
 	{
 		olSunday = 1,

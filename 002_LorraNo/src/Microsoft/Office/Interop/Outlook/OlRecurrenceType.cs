@@ -5,7 +5,6 @@ namespace Microsoft.Office.Interop.Outlook
 	/// <summary>
 	/// There is no 4; the numbers must match Outlook's, so keep them explicit.
 	/// </summary>
-	[TypeIdentifier("00062fff-0000-0000-c000-000000000046", "Microsoft.Office.Interop.Outlook.OlRecurrenceType")]
 	public enum OlRecurrenceType
 	{
 		olRecursDaily = 0,

@@ -7,7 +7,6 @@ namespace Microsoft.Office.Interop.Outlook
 	/// Get and set of each property share one DispId, and each id must match Outlook's type
 	/// library, or calls reach the wrong member.
 	/// </summary>
-	[TypeIdentifier]
 	[Guid("00063044-0000-0000-C000-000000000046")]
 	[ComImport]
 	public interface RecurrencePattern

@@ -6,7 +6,6 @@ namespace Microsoft.Office.Interop.Outlook
 {
     
 	[Guid("00063087-0000-0000-C000-000000000046")]
-	[TypeIdentifier]
 	[ComImport]
 	public interface Selection : IEnumerable
 	{

@@ -1,0 +1,7 @@
+namespace LorraNo.Helpers
+{
+    public class Version
+    {
+        public const int buildNumber = 100;
+    }
+}

@@ -1,0 +1,9 @@
+// Stands in for Outlook's Attachments collection (Microsoft.Office.Interop.Outlook): only the members LorraNo calls.
+using System.Collections;
+
+namespace Microsoft.Office.Interop.Outlook
+{
+	public interface Attachments : IEnumerable
+	{
+	}
+}
