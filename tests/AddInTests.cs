@@ -1,0 +1,109 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Threading;
+using Google.GData.Extensions;
+using LorraNo.Catalog;
+using LorraNo.Common;
+using LorraNo.GData;
+using Outlook = Microsoft.Office.Interop.Outlook;
+using Xunit;
+
+namespace LorraNo.Tests
+{
+    /// <summary>
+    /// Loads a mailbox into the Outlook stand-in and hands its session to the add-in's singletons,
+    /// as ThisAddIn does.
+    /// </summary>
+    static class Host
+    {
+        internal static Outlook.Application load(string json)
+        {
+            string path = Path.GetTempFileName();
+            File.WriteAllText(path, json);
+            Outlook.Application app = OutlookStandIn.Mailbox.load(path);
+            StateControl.instance.stop = false;
+            AccountManager.instance.session = app.Session;
+            LorraNo.Shared.MasterSyncer.instance.session = app.Session;
+            return app;
+        }
+
+        internal const string Mailbox = @"{
+  'CurrentUser': { 'Name': 'Ann Lee', 'Address': 'ann@corp.example' },
+  'Accounts': [ { 'UserName': 'Ann Lee', 'SmtpAddress': 'ann@corp.example' } ],
+  'Folders': [ { 'Name': 'ann@corp.example', 'Folders': [
+    { 'Name': 'Inbox' }, { 'Name': 'Sent Items' }, { 'Name': 'Deleted Items' }, { 'Name': 'Drafts' },
+    { 'Name': 'Calendar', 'DefaultItemType': 'olAppointmentItem' }, { 'Name': 'Tasks', 'DefaultItemType': 'olTaskItem' },
+    { 'Name': 'Contacts', 'DefaultItemType': 'olContactItem', 'Items': [
+      { 'Kind': 'Contact', 'FirstName': 'Bob', 'LastName': 'Ray', 'Email1Address': 'bob@corp.example' },
+      { 'Kind': 'Contact', 'FirstName': 'Eve', 'LastName': 'Stone', 'Email1Address': 'Eve@Partner.example' } ] } ] } ]
+}";
+    }
+
+    [Collection("host")]
+    public class AddInTests
+    {
+        [Fact]
+        public void StartSeedsPropertiesAndImportsContacts()
+        {
+            Outlook.Application app = Host.load(Host.Mailbox);
+            OLPlugin.ThisAddIn addIn = new OLPlugin.ThisAddIn(app, new Microsoft.Office.Tools.CustomTaskPaneCollection());
+            addIn.ThisAddIn_Startup(addIn, EventArgs.Empty);
+            Assert.Equal("ann@corp.example", Property.getStringProperty("current_user"));
+            Assert.Equal(Helpers.Version.buildNumber, Property.getLongProperty("version"));
+            Assert.Equal("true", Property.getStringProperty("auto_share"));
+            Thread.Sleep(17000);
+            addIn.ThisAddIn_Shutdown(addIn, EventArgs.Empty);
+
+            ContactFetcher fetcher = new ContactFetcher();
+            using (DBCatalog catalog = CatalogFactory.catalog())
+            {
+                catalog.fetch(fetcher, Contact.SQL_GET_CONTACT + " WHERE email in ('bob@corp.example', 'eve@partner.example')");
+            }
+            Assert.Equal(2, fetcher.count());
+            Assert.Equal("Ray", ((Contact)fetcher.getCalObject(0)).lname);
+        }
+
+        [Fact]
+        public void CatalogIsLockedUntilDisposed()
+        {
+            List<string> order = new List<string>();
+            Thread other;
+            using (DBCatalog catalog = CatalogFactory.catalog())
+            {
+                other = new Thread(() =>
+                {
+                    using (DBCatalog second = CatalogFactory.catalog())
+                    {
+                        lock (order) order.Add("second");
+                    }
+                });
+                other.Start();
+                Thread.Sleep(300);
+                lock (order) order.Add("first");
+                catalog.execSimple("insert into properties (key,value) values('lock_test', 'x')");
+            }
+            other.Join();
+            Assert.Equal(new[] { "first", "second" }, order);
+            Assert.Equal("x", Property.getStringProperty("lock_test"));
+        }
+
+        [Fact]
+        public void BusyMapSetsOneBitPerBusyHalfHour()
+        {
+            DateTime day = new DateTime(2031, 3, 4);
+            When morning = new When();
+            morning.StartTime = day.AddHours(9);
+            morning.EndTime = day.AddHours(10).AddMinutes(15);
+            When lastSlot = new When();
+            lastSlot.StartTime = day.AddHours(23).AddMinutes(45);
+            lastSlot.EndTime = day.AddDays(1).AddHours(1);
+            GCalBusyFreeCache.instance.saveTimes("Zoe@Gmail.example", new List<When> { morning, lastSlot });
+
+            Assert.Equal((1UL << 18) | (1UL << 19) | (1UL << 20) | (1UL << 47), GCalBusyFreeCache.instance.getBusyMap("zoe@gmail.example", day));
+            Assert.Equal(1UL | 2UL, GCalBusyFreeCache.instance.getBusyMap("zoe@gmail.example", day.AddDays(1)));
+            GCalBusyFreeCache.instance.removeTimes("zoe@gmail.example");
+            Assert.Equal(0UL, GCalBusyFreeCache.instance.getBusyMap("zoe@gmail.example", day));
+        }
+    }
+}
