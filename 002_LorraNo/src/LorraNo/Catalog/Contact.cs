@@ -198,10 +198,10 @@ namespace LorraNo.Catalog
                 String[] parsed1 = displayName.Split(',');
                 m_lname = parsed1[0];
                 m_fname = "";
-                // Extra comma pieces join with spaces; leading spaces from ", " are kept.
+                // Extra comma pieces join with spaces; the spaces after the commas are dropped.
                 for (int j = 1; j < parsed1.Length; j++)
                 {
-                    m_fname += parsed1[j];
+                    m_fname += parsed1[j].Trim();
                     if (j < parsed1.Length - 1)
                     {
                         m_fname += " ";

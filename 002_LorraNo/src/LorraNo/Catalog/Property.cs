@@ -71,9 +71,9 @@ namespace LorraNo.Catalog {
     }
 
     private void parse(String keyValue) {
-      // Splits on every '=', so a value that itself contains '=' gives more than two parts and is
-      // rejected. A blank line gives one part and is rejected too.
-      String[] ss = keyValue.Split('=');
+      // Splits at the first '=' only, so a value may itself contain '='. A line without '=' gives
+      // one part and is rejected.
+      String[] ss = keyValue.Split(new char[] { '=' }, 2);
       if(ss.Length!=2) {
         throw new Exception("Invalid key value pair");
       }

@@ -164,7 +164,7 @@ namespace LorraNo.Shared
                 DateTime dateTime = DateTime.Now; //Round time up to the next half hour
                 dateTime = dateTime.AddSeconds(-dateTime.Second);
                 dateTime = dateTime.AddMilliseconds(-dateTime.Millisecond);
-                if (dateTime.Minute > 30)
+                if (dateTime.Minute >= 30)
                 {
                     dateTime = dateTime.AddMinutes(60 - dateTime.Minute);
                 }
