@@ -95,26 +95,55 @@ namespace LorraNo.Tests
             return w.ToString();
         }
 
+
+        /// <summary>
+        /// Runs bin/LorraNoServer.exe, as the page's host finds it running, until disposed.
+        /// </summary>
+        sealed class Server : IDisposable
+        {
+            readonly System.Diagnostics.Process process;
+            internal readonly string token;
+
+            internal Server()
+            {
+                string port = Helpers.Utils.userDataPath() + "\\.port";
+                File.Delete(port);
+                Helpers.Utils.removeShutdownFile();
+                process = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("mono", "\"" + Path.Combine(Path.GetDirectoryName(typeof(BrowserDataSource).Assembly.Location), "LorraNoServer.exe") + "\"") { UseShellExecute = false });
+                for (int i = 0; i < 100 && !File.Exists(port); i++) System.Threading.Thread.Sleep(100);
+                token = File.ReadAllText(port).Split('\n')[1];
+            }
+
+            public void Dispose()
+            {
+                Helpers.Utils.shutdownServer();
+                process.WaitForExit(10000);
+            }
+        }
+
         [Fact]
         public void CreateScheduleOpensMeetingWithConference()
         {
             Outlook.Application app = Host.load(Mailbox);
             BrowserDataSource p = page(app);
             p.setProperties("use_lorrano_conf=false\ndialin_number=555-0100\nconf_passcode=4242");
-            bool made = false;
-            string window = shown(() => made = p.createSchedule("true\nPlanning\nagenda\n30\nann@pageapi.example\nbob@pageapi.example"));
+            using (new Server())
+            {
+                bool made = false;
+                string window = shown(() => made = p.createSchedule("true\nPlanning\nagenda\n30\nann@pageapi.example\nbob@pageapi.example"));
 
-            Assert.True(made);
-            DateTime now = DateTime.Now;
-            DateTime start = now.Date.AddHours(now.Hour).AddMinutes(now.Minute < 30 ? 30 : 60);
-            Assert.Contains("When: " + start + " - " + start.AddMinutes(30), window);
-            Assert.Contains("Required: ann@pageapi.example; bob@pageapi.example", window);
-            Assert.Contains("dial 555-0100.", window);
-            Assert.Contains("Participant Code 4242,", window);
+                Assert.True(made);
+                DateTime now = DateTime.Now;
+                DateTime start = now.Date.AddHours(now.Hour).AddMinutes(now.Minute < 30 ? 30 : 60);
+                Assert.Contains("When: " + start + " - " + start.AddMinutes(30), window);
+                Assert.Contains("Required: ann@pageapi.example; bob@pageapi.example", window);
+                Assert.Contains("dial 555-0100.", window);
+                Assert.Contains("Participant Code 4242,", window);
 
-            p.setProperties("use_lorrano_conf=true");
-            Assert.Contains("dial ##Add your conference dialin number here##.", shown(() => p.createSchedule("true\nPlanning\n\n30\nann@pageapi.example")));
-            Assert.False(p.createSchedule("true\nPlanning\n\n30"));
+                p.setProperties("use_lorrano_conf=true");
+                Assert.Contains("dial ##Add your conference dialin number here##.", shown(() => p.createSchedule("true\nPlanning\n\n30\nann@pageapi.example")));
+                Assert.False(p.createSchedule("true\nPlanning\n\n30"));
+            }
         }
 
         [Fact]
@@ -235,8 +264,30 @@ namespace LorraNo.Tests
             Assert.True(p.validateGmail(gmail, "right"));
             Assert.Equal("", p.getNotification());
 
+            using (Server server = new Server())
+            {
+                Assert.Equal(server.token, p.getHttpToken());
+            }
             Assert.True(p.logMessage("page says hi"));
             Assert.Contains("WEB UI:page says hi", File.ReadAllText(Helpers.Settings.getLogDir() + "LorraNo.log"));
+        }
+
+        [Fact]
+        public void PropertyReminderAndNameRules()
+        {
+            Assert.Equal("pw=x=\n", new Property("pw=x=").toSourceString());
+            Assert.Throws<Exception>(() => new Property("no pair"));
+            Assert.False(new Property("k", "No").boolValue);
+            Assert.True(new Property("k", "TRUE").boolValue);
+            Assert.Throws<FormatException>(() => new Property("k", "1").boolValue);
+
+            Assert.Equal("E1,,1700000000000", MailReminder.fromString("E1\n1700000000000").toSourceString());
+            Assert.Null(MailReminder.fromString("E1"));
+
+            Contact c = new Contact("x@pageapi.example", "'Vale, Dora'");
+            Assert.Equal(new[] { "Dora", "Vale" }, new[] { c.fname, c.lname });
+            c.setName("Ann Lee Roe");
+            Assert.Equal(new[] { "Ann", "Lee Roe" }, new[] { c.fname, c.lname });
         }
     }
 }
