@@ -76,10 +76,14 @@ namespace LorraNo.GData
                         if (autoShare && info.contact.sharedTo == Contact.ShareState.noShare)
                         {
                             info.contact.sharedTo = Contact.ShareState.markedToShare;
+                            using (Community.CsharpSqlite.SQLiteClient.SqliteCommand cmd = catalog.db.CreateCommand())
+                            {
+                                cmd.CommandText = "UPDATE contact SET share_to=2 WHERE email=@email";
+                                cmd.Parameters.AddWithValue("@email", info.contact.email);
+                                cmd.ExecuteNonQuery();
+                            }
                             m_ctl.syncAcls = true;
                         }
-                        // Only share_from is written here; the share_to change above lives only in
-                        // memory on this object.
                         updateShareFrom(catalog, info.contact.email, (int)Contact.ShareState.shared);
                            
                     }
