@@ -250,7 +250,7 @@ namespace LorraNo.GData
                     for (int i = 0; i < fetcher1.count(); i++)
                     {
                         Contact contact = fetcher1.getCalObject(i) as Contact;
-                        if (!gacls.ContainsKey(contact.gmail))
+                        if (!gacls.ContainsKey(contact.gmail) && !gacls.ContainsKey(contact.email))
                         {
                             // Status 0 is written for contacts whose ACL entry has disappeared.
                             updateShareTo(catalog, contact.email, 0);
