@@ -148,7 +148,7 @@ namespace LorraNo.Common
                 String[] parts = ccList.Split(';');
                 foreach (String p in parts)
                 {
-                    String t = normalizeName(p);
+                    String t = normalizeName(p.Trim());
                     s.Add(t);
                 }
             }

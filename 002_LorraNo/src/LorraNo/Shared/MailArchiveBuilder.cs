@@ -167,7 +167,7 @@ namespace LorraNo.Shared
             if (String.IsNullOrEmpty(fileName) || fileName == "." || fileName == "..") return null;
 
             string filepath = path + "\\" + fileName;
-            string baseDir = Path.GetFullPath(path).TrimEnd('\\') + "\\";
+            string baseDir = Path.GetFullPath(path + "\\");
             // A name that still resolves outside the message folder is rejected.
             if (!Path.GetFullPath(filepath).StartsWith(baseDir, StringComparison.OrdinalIgnoreCase)) return null;
 
@@ -252,6 +252,7 @@ namespace LorraNo.Shared
                     // throws.
                     mlistWriter.addMail(mailfile);
 
+                    tempfinfo.Refresh();
                     tempfinfo.MoveTo(mailfile);
                     tempfinfo.IsReadOnly = true;
                 }
