@@ -248,13 +248,10 @@ namespace LorraNo.Shared
                 if (rc)
                 {
                     mailCount++;
-                    // The mail is listed before the rename, so it is listed even if the move then
-                    // throws.
-                    mlistWriter.addMail(mailfile);
-
                     tempfinfo.Refresh();
                     tempfinfo.MoveTo(mailfile);
                     tempfinfo.IsReadOnly = true;
+                    mlistWriter.addMail(mailfile);
                 }
                 else tempfinfo.Delete();
 
