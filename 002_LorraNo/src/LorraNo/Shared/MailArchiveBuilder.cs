@@ -167,7 +167,7 @@ namespace LorraNo.Shared
             if (String.IsNullOrEmpty(fileName) || fileName == "." || fileName == "..") return null;
 
             string filepath = path + "\\" + fileName;
-            string baseDir = Path.GetFullPath(path).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+            string baseDir = Path.GetFullPath(path + "\\");
             // A name that still resolves outside the message folder is rejected.
             if (!Path.GetFullPath(filepath).StartsWith(baseDir, StringComparison.OrdinalIgnoreCase)) return null;
 
@@ -248,13 +248,10 @@ namespace LorraNo.Shared
                 if (rc)
                 {
                     mailCount++;
-                    // The mail is listed before the rename, so it is listed even if the move then
-                    // throws.
-                    mlistWriter.addMail(mailfile);
-
-                    tempfinfo.Refresh(); // made before the file: Mono's MoveTo trusts the stale state
+                    tempfinfo.Refresh();
                     tempfinfo.MoveTo(mailfile);
                     tempfinfo.IsReadOnly = true;
+                    mlistWriter.addMail(mailfile);
                 }
                 else tempfinfo.Delete();
 
