@@ -247,6 +247,9 @@ namespace LorraNo.GData
                 entry.Locations.Add(loc);
             }
 
+            entry.Participants.Clear();
+            transferOlAttendees(item, entry);
+
             if (item.IsRecurring)
             {
                 converRecurringEvent(item, entry);
