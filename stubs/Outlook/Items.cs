@@ -290,7 +290,6 @@ namespace OutlookStandIn
                     RecurrenceType = OlRecurrenceType.olRecursWeekly,
                     DayOfWeekMask = (OlDaysOfWeek)(1 << (int)Start.DayOfWeek),
                     DayOfMonth = Start.Day,
-                    Instance = (Start.Day - 1) / 7 + 1,
                     MonthOfYear = Start.Month,
                     PatternStartDate = Start.Date,
                     StartTime = Start,

@@ -474,8 +474,8 @@ namespace LorraNo.GData
           */
         private static void transferEntryAttendees(EventEntry entry, AppointmentItem item)
         {
-            // remove the existed recipient if we are edit the recuring instance
-            if (entry.Participants.Count > 1)
+            // Recipients other than the current user are removed first, so an update re-adds rather than duplicates them.
+            if (entry.Participants.Count > 0)
             {
                 // when primary recipient
                 for (int i = item.Recipients.Count; i > 0; i--)
