@@ -742,6 +742,7 @@ namespace LorraNo.GData
             olPattern.RecurrenceType = OlRecurrenceType.olRecursYearNth;
             DaySpecifier2PatternInstance(ds, olPattern);
             olPattern.DayOfWeekMask = OlDaysOfWeekMask(rp);
+            olPattern.MonthOfYear = rp.ByMonth[0];
         }
 
         private static void g2olYearlyByDate(RRULE rp, RecurrencePattern olPattern)
@@ -845,8 +846,8 @@ namespace LorraNo.GData
 
             if (rp.Until != null)
             {
-                // use the last one time
-                olPattern.EndTime = rp.Until.Value;
+                // the series ends on the UNTIL date
+                olPattern.PatternEndDate = rp.Until.Value;
             }
             else if (rp.Count > 0)
             {
