@@ -134,6 +134,9 @@ namespace LorraNo.Tests
             EventEntry theirs = google()["G8 single"];
             theirs.Title.Text = "G8 single v2";
             theirs.Update();
+            EventEntry weekly = google()["G8 weekly"];
+            weekly.Recurrence.Value = weekly.Recurrence.Value.Replace("T1000", "T1100").Replace("T1030", "T1130");
+            weekly.Update();
 
             Assert.True(syncer(app).sync());
 
@@ -143,6 +146,7 @@ namespace LorraNo.Tests
             Dictionary<string, Appointment> ol = calendar(app);
             Assert.Equal(6, ol.Count);
             Assert.Equal(new[] { "zed8@partner.example" }, ol["G8 single v2"].Recipients.Select(r => r.Address));
+            Assert.Equal(new[] { day.AddHours(1), day.AddHours(1.5) }, new[] { ol["G8 weekly"].Start, ol["G8 weekly"].End });
         }
 
         [Fact]

@@ -296,6 +296,7 @@ namespace OutlookStandIn
                     EndTime = End
                 };
             }
+            Recurrence.owner = this;
             return Recurrence;
         }
 
@@ -359,6 +360,20 @@ namespace OutlookStandIn
         public int Occurrences { get; set; }
         public DateTime StartTime { get; set; }
         public DateTime EndTime { get; set; }
+        internal Appointment owner;
+
+        // The occurrences' times: setting them moves the appointment's, keeping its first day.
+        DateTime RecurrencePattern.StartTime
+        {
+            get { return StartTime; }
+            set { StartTime = value; owner.Start = owner.Start.Date + value.TimeOfDay; }
+        }
+
+        DateTime RecurrencePattern.EndTime
+        {
+            get { return EndTime; }
+            set { EndTime = value; owner.End = owner.Start + (value - StartTime); }
+        }
 
         bool RecurrencePattern.NoEndDate
         {
