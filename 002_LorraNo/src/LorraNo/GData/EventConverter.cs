@@ -474,7 +474,8 @@ namespace LorraNo.GData
           */
         private static void transferEntryAttendees(EventEntry entry, AppointmentItem item)
         {
-            // Recipients other than the current user are removed first, so an update re-adds rather than duplicates them.
+            // Recipients other than the current user are removed first, so an update re-adds
+            // rather than duplicates them.
             if (entry.Participants.Count > 0)
             {
                 // when primary recipient
