@@ -290,13 +290,13 @@ namespace OutlookStandIn
                     RecurrenceType = OlRecurrenceType.olRecursWeekly,
                     DayOfWeekMask = (OlDaysOfWeek)(1 << (int)Start.DayOfWeek),
                     DayOfMonth = Start.Day,
-                    Instance = (Start.Day - 1) / 7 + 1,
                     MonthOfYear = Start.Month,
                     PatternStartDate = Start.Date,
                     StartTime = Start,
                     EndTime = End
                 };
             }
+            Recurrence.owner = this;
             return Recurrence;
         }
 
@@ -360,6 +360,20 @@ namespace OutlookStandIn
         public int Occurrences { get; set; }
         public DateTime StartTime { get; set; }
         public DateTime EndTime { get; set; }
+        internal Appointment owner;
+
+        // The occurrences' times: setting them moves the appointment's, keeping its first day.
+        DateTime RecurrencePattern.StartTime
+        {
+            get { return StartTime; }
+            set { StartTime = value; owner.Start = owner.Start.Date + value.TimeOfDay; }
+        }
+
+        DateTime RecurrencePattern.EndTime
+        {
+            get { return EndTime; }
+            set { EndTime = value; owner.End = owner.Start + (value - StartTime); }
+        }
 
         bool RecurrencePattern.NoEndDate
         {

@@ -247,6 +247,9 @@ namespace LorraNo.GData
                 entry.Locations.Add(loc);
             }
 
+            entry.Participants.Clear();
+            transferOlAttendees(item, entry);
+
             if (item.IsRecurring)
             {
                 converRecurringEvent(item, entry);
@@ -471,8 +474,9 @@ namespace LorraNo.GData
           */
         private static void transferEntryAttendees(EventEntry entry, AppointmentItem item)
         {
-            // remove the existed recipient if we are edit the recuring instance
-            if (entry.Participants.Count > 1)
+            // Recipients other than the current user are removed first, so an update re-adds
+            // rather than duplicates them.
+            if (entry.Participants.Count > 0)
             {
                 // when primary recipient
                 for (int i = item.Recipients.Count; i > 0; i--)
@@ -739,6 +743,7 @@ namespace LorraNo.GData
             olPattern.RecurrenceType = OlRecurrenceType.olRecursYearNth;
             DaySpecifier2PatternInstance(ds, olPattern);
             olPattern.DayOfWeekMask = OlDaysOfWeekMask(rp);
+            olPattern.MonthOfYear = rp.ByMonth[0];
         }
 
         private static void g2olYearlyByDate(RRULE rp, RecurrencePattern olPattern)
@@ -842,8 +847,8 @@ namespace LorraNo.GData
 
             if (rp.Until != null)
             {
-                // use the last one time
-                olPattern.EndTime = rp.Until.Value;
+                // the series ends on the UNTIL date
+                olPattern.PatternEndDate = rp.Until.Value;
             }
             else if (rp.Count > 0)
             {
