@@ -38,6 +38,7 @@ namespace LorraNo.Tests
   'Directory': [ { 'Name': 'Dirk Dir', 'PrimarySmtpAddress': 'dirk@corpX.example', 'Calendar': [ { 'Start': 'DAYT11:00:00', 'End': 'DAYT12:00:00' } ] } ],
   'Folders': [ { 'Name': 'sam@corpX.example', 'Folders': [ { 'Name': 'Inbox' }, { 'Name': 'Sent Items' }, { 'Name': 'Drafts' },
     { 'Name': 'Calendar', 'DefaultItemType': 'olAppointmentItem' }, { 'Name': 'Contacts', 'DefaultItemType': 'olContactItem' } ] } ] }";
+            Environment.SetEnvironmentVariable("GOOGLE_STANDIN_DIR", null);
             Outlook.Application app = ds_app = Host.load(json.Replace("X", x).Replace("DAY", Day.ToString("yyyy-MM-dd")));
             GDataClientFactory.instance.reset();
             BrowserDataSource ds = new BrowserDataSource(app.Session, null, null);
