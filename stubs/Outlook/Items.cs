@@ -314,6 +314,11 @@ namespace OutlookStandIn
             {
                 GlobalAppointmentID = newId();
             }
+            if (Organizer == null)
+            {
+                // An appointment of one's own calendar is organized by the mailbox's user.
+                Organizer = Mailbox.box.CurrentUser.Name;
+            }
             if (Recurrence != null && Recurrence.PatternStartDate == default(DateTime))
             {
                 Recurrence.PatternStartDate = Start.Date;
