@@ -49,9 +49,7 @@ namespace LorraNo.Helpers
 
         public static string userDataPath()
         {
-            string path = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + "\\" + Brand.getDataFolder();
-            Directory.CreateDirectory(path);
-            return path;
+            return Settings.getInboxDataDir().TrimEnd('\\');
         }
 
         public static bool isVstoRuntimeInstalled()
