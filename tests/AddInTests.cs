@@ -28,6 +28,29 @@ namespace LorraNo.Tests
             return app;
         }
 
+        /// <summary>
+        /// An account file of the Google stand-in, in the folder it reads (GOOGLE_STANDIN_DIR or
+        /// its default).
+        /// </summary>
+        internal static string googleAccountFile(string email)
+        {
+            string dir = Environment.GetEnvironmentVariable("GOOGLE_STANDIN_DIR");
+            if (string.IsNullOrEmpty(dir))
+            {
+                dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "GoogleStandIn");
+            }
+            Directory.CreateDirectory(dir);
+            return Path.Combine(dir, email + ".json");
+        }
+
+        /// <summary>
+        /// One pass of a syncer (its protected doSync), without DataSyncer's start delay.
+        /// </summary>
+        internal static void pass(object syncer)
+        {
+            syncer.GetType().GetMethod("doSync", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance, null, Type.EmptyTypes, null).Invoke(syncer, null);
+        }
+
         internal const string Mailbox = @"{
   'CurrentUser': { 'Name': 'Ann Lee', 'Address': 'ann@corp.example' },
   'Accounts': [ { 'UserName': 'Ann Lee', 'SmtpAddress': 'ann@corp.example' } ],

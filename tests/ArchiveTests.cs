@@ -49,8 +49,7 @@ namespace LorraNo.Tests
         {
             MasterSyncer.instance.syncAccounts();
             Property.setProperty("last_mail_content_sync_time", "0");
-            typeof(MailArchiveBuilder).GetMethod("doSync", BindingFlags.NonPublic | BindingFlags.Instance, null, Type.EmptyTypes, null)
-                .Invoke(new MailArchiveBuilder(app.Session), null);
+            Host.pass(new MailArchiveBuilder(app.Session));
         }
 
         [Fact]

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using LorraNo.Catalog;
 using LorraNo.Common;
 using LorraNo.Shared;
@@ -38,11 +37,6 @@ namespace LorraNo.Tests
       { 'Kind': 'Contact', 'FirstName': 'Quentin', 'LastName': 'Carlo', 'Email1Address': 'quentin@pageapi.example' } ] } ] } ]
 }";
 
-        static object pass(object syncer, string name)
-        {
-            return syncer.GetType().GetMethod(name, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance, null, Type.EmptyTypes, null).Invoke(syncer, null);
-        }
-
         static BrowserDataSource page(Outlook.Application app, object currentItem = null)
         {
             return new BrowserDataSource(app.Session, null, currentItem);
@@ -52,7 +46,7 @@ namespace LorraNo.Tests
         public void ContactsHintsAndCurrentUser()
         {
             Outlook.Application app = Host.load(Mailbox);
-            pass(new Ol2DBSyncer(app.Session), "doSync");
+            Host.pass(new Ol2DBSyncer(app.Session));
             BrowserDataSource p = page(app);
             p.getSelectedMailInfo();   // meets "Vale, Dora" in the Inbox's last mail
 
@@ -162,13 +156,7 @@ namespace LorraNo.Tests
 
         static string googleAccount(string email, string password)
         {
-            string dir = Environment.GetEnvironmentVariable("GOOGLE_STANDIN_DIR");
-            if (string.IsNullOrEmpty(dir))
-            {
-                dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "GoogleStandIn");
-            }
-            Directory.CreateDirectory(dir);
-            File.WriteAllText(Path.Combine(dir, email + ".json"), "{ 'Password': '" + password + "' }");
+            File.WriteAllText(Host.googleAccountFile(email), "{ 'Password': '" + password + "' }");
             return email;
         }
 
@@ -230,7 +218,7 @@ namespace LorraNo.Tests
                 .Replace("'Kind': 'Meeting'", "'Kind': 'Mail'"));
             BrowserDataSource p = page(app);
             p.setProperties("auto_remove_mail_days=30\nlast_mail_content_sync_time=" + Helpers.TimeConverter.dateTimeToSecond(DateTime.Now.AddDays(-61)));
-            pass(new MailArchiveBuilder(app.Session), "doSync");
+            Host.pass(new MailArchiveBuilder(app.Session));
             p.setProperties("auto_remove_mail_days=0");
             Assert.True(p.isInitialIndexComplete());
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Threading;
 using Community.CsharpSqlite.SQLiteClient;
 using Google.GData.Extensions;
@@ -38,7 +37,6 @@ namespace LorraNo.Tests
   'Directory': [ { 'Name': 'Dirk Dir', 'PrimarySmtpAddress': 'dirk@corpX.example', 'Calendar': [ { 'Start': 'DAYT11:00:00', 'End': 'DAYT12:00:00' } ] } ],
   'Folders': [ { 'Name': 'sam@corpX.example', 'Folders': [ { 'Name': 'Inbox' }, { 'Name': 'Sent Items' }, { 'Name': 'Drafts' },
     { 'Name': 'Calendar', 'DefaultItemType': 'olAppointmentItem' }, { 'Name': 'Contacts', 'DefaultItemType': 'olContactItem' } ] } ] }";
-            Environment.SetEnvironmentVariable("GOOGLE_STANDIN_DIR", null);
             Outlook.Application app = ds_app = Host.load(json.Replace("X", x).Replace("DAY", Day.ToString("yyyy-MM-dd")));
             GDataClientFactory.instance.reset();
             BrowserDataSource ds = new BrowserDataSource(app.Session, null, null);
@@ -49,14 +47,12 @@ namespace LorraNo.Tests
 
         static void google(string email, string json)
         {
-            string dir = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + "/GoogleStandIn/";
-            Directory.CreateDirectory(dir);
-            File.WriteAllText(dir + email + ".json", json.Replace("DAY", Day.ToString("yyyy-MM-dd")).Replace('\'', '"'));
+            File.WriteAllText(Host.googleAccountFile(email), json.Replace("DAY", Day.ToString("yyyy-MM-dd")).Replace('\'', '"'));
         }
 
         static string acl(string owner, string scope)
         {
-            JToken role = JObject.Parse(File.ReadAllText(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + "/GoogleStandIn/" + owner + ".json"))["Acl"][scope];
+            JToken role = JObject.Parse(File.ReadAllText(Host.googleAccountFile(owner)))["Acl"][scope];
             return role == null ? null : (string)role;
         }
 
@@ -73,11 +69,6 @@ namespace LorraNo.Tests
                     cmd.ExecuteNonQuery();
                 }
             }
-        }
-
-        static void pass(object syncer)
-        {
-            syncer.GetType().GetMethod("doSync", BindingFlags.NonPublic | BindingFlags.Instance, null, Type.EmptyTypes, null).Invoke(syncer, null);
         }
 
         static string page(DateTime day)
@@ -101,7 +92,7 @@ namespace LorraNo.Tests
                 contact("carl@corpa.example", "none", 0);
                 contact("dana@othera.example", "none", 0);
                 LorraNoSyncer syncer = new LorraNoSyncer();
-                pass(syncer);
+                Host.pass(syncer);
                 JObject me = (JObject)JObject.Parse(File.ReadAllText(Data + "registrations.json"))["sam@corpa.example"];
                 Assert.Equal(new[] { "mea@gmail.example", "Sam", "Share" }, new[] { (string)me["gmail"], (string)me["fname"], (string)me["lname"] });
 
@@ -112,7 +103,7 @@ namespace LorraNo.Tests
                 JObject notice = (JObject)JObject.Parse(File.ReadAllText(saved)).SelectToken("Folders[0].Folders[?(@.Name=='Sent Items')].Items[0]");
                 Assert.Contains("Sam Share is sharing", (string)notice["Subject"]);
                 Assert.StartsWith("Dear carl", (string)notice["Body"]);
-                pass(syncer);
+                Host.pass(syncer);
                 Contact carl = Contact.fromEmail("carl@corpa.example"), dana = Contact.fromEmail("dana@othera.example");
                 Assert.Equal("carla@gmail.example", carl.gmail);
                 Assert.Equal(Contact.ShareState.shared, carl.sharedTo);
@@ -160,7 +151,7 @@ namespace LorraNo.Tests
             StateControl.instance.syncAcls = false;
             GCalBusyFreeSyncer syncer = new GCalBusyFreeSyncer();
 
-            pass(syncer);
+            Host.pass(syncer);
             Assert.Equal((1UL << 18) | (1UL << 19), GCalBusyFreeCache.instance.getBusyMap("mec@gmail.example", Day));
             Assert.Equal(7UL << 28, GCalBusyFreeCache.instance.getBusyMap("carlc@gmail.example", Day));
             Contact carl = Contact.fromEmail("carl@corpc.example");
@@ -170,7 +161,7 @@ namespace LorraNo.Tests
             Assert.Equal(Contact.ShareState.noShare, Contact.fromEmail("eve@corpc.example").sharedFrom);
 
             google("carlc@gmail.example", "{'Password': 'x', 'Acl': { 'mec@gmail.example': 'none' } }");
-            pass(syncer);
+            Host.pass(syncer);
             Assert.Equal(Contact.ShareState.noShare, Contact.fromEmail("carl@corpc.example").sharedFrom);
             Assert.Equal(0UL, GCalBusyFreeCache.instance.getBusyMap("carlc@gmail.example", Day));
         }
