@@ -71,7 +71,7 @@ namespace LorraNo.Tests
 
             Assert.StartsWith("Sync\nTrue\nFalse\n" + Helpers.TimeConverter.dateTimeToAbsoluteString(appt.Start) + "\n", p.getCurrentEvent());
             Assert.Contains("carl@pageapi.example,", p.getCurrentEvent());
-            p.addAttendee("dora@pageapi.example", true);
+            p.addAttendee("Dora@PageApi.example", true);
             p.addAttendee("dora@pageapi.example", true);
             p.addAttendee("quentin@pageapi.example", false);
             Assert.Equal(3, appt.Recipients.Count);
@@ -80,7 +80,7 @@ namespace LorraNo.Tests
             Assert.Equal(new[] { "Carl Quinn", "quentin@pageapi.example" }, Enumerable.Range(1, 2).Select(i => appt.Recipients[i].Name));
         }
 
-        static string shown(Action call)
+        internal static string shown(Action call)
         {
             TextWriter old = Console.Out;
             StringWriter w = new StringWriter();
@@ -205,7 +205,7 @@ namespace LorraNo.Tests
             Assert.DoesNotContain((OutlookStandIn.Item)appt, folder(app, "Calendar").Items);
         }
 
-        static OutlookStandIn.Fold folder(Outlook.Application app, string name)
+        internal static OutlookStandIn.Fold folder(Outlook.Application app, string name)
         {
             return ((OutlookStandIn.Mailbox)app.Session).Folders[0].Folders.First(f => f.Name == name);
         }

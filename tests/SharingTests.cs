@@ -34,7 +34,9 @@ namespace LorraNo.Tests
         {
             string json = @"{ 'CurrentUser': { 'Name': 'Sam Share', 'Address': 'sam@corpX.example' },
   'Accounts': [ { 'UserName': 'Sam Share', 'SmtpAddress': 'sam@corpX.example' } ],
-  'Directory': [ { 'Name': 'Dirk Dir', 'PrimarySmtpAddress': 'dirk@corpX.example', 'Calendar': [ { 'Start': 'DAYT11:00:00', 'End': 'DAYT12:00:00' } ] } ],
+  'Directory': [ { 'Name': 'Dirk Dir', 'PrimarySmtpAddress': 'dirk@corpX.example', 'Calendar': [ { 'Start': 'DAYT11:00:00', 'End': 'DAYT12:00:00' } ] },
+    { 'Name': 'Team X', 'PrimarySmtpAddress': 'team@corpX.example', 'Members': [ 'nameless@corpX.example', 'dirk@corpX.example' ] },
+    { 'PrimarySmtpAddress': 'nameless@corpX.example' } ],
   'Folders': [ { 'Name': 'sam@corpX.example', 'Folders': [ { 'Name': 'Inbox' }, { 'Name': 'Sent Items' }, { 'Name': 'Drafts' },
     { 'Name': 'Calendar', 'DefaultItemType': 'olAppointmentItem' }, { 'Name': 'Contacts', 'DefaultItemType': 'olContactItem' } ] } ] }";
             Outlook.Application app = ds_app = Host.load(json.Replace("X", x).Replace("DAY", Day.ToString("yyyy-MM-dd")));
@@ -118,6 +120,20 @@ namespace LorraNo.Tests
         }
 
         [Fact]
+        public void InvitationAndShareMailsGoToTheFirstAddress()
+        {
+            BrowserDataSource ds = load("e");
+            contact("olaf@corpe.example", "none", 0);
+            contact("quinn@corpe.example", "none", 0);
+            Assert.Contains("Dear stranger@corpe.example,", PageApiTests.shown(() => Assert.True(ds.createShareInvitation("stranger@corpe.example\nolaf@corpe.example"))));
+            Assert.True(ds.shareCalendarWith("stranger@corpe.example"));
+            Assert.True(ds.shareCalendarWith("olaf@corpe.example"));
+            Assert.True(ds.shareCalendarWith("quinn@corpe.example\nolaf@corpe.example"));   // Olaf was told a moment ago, Quinn never
+            Assert.Equal(new[] { "Dear olaf,", "Dear quinn," }, PageApiTests.folder(ds_app, "Sent Items").Items.Select(m => m.Body.Split('\r', '\n')[0]));
+            Assert.NotEqual(0, Contact.fromEmail("quinn@corpe.example").lastNote);
+        }
+
+        [Fact]
         public void AclPassUnsharesAndSettlesShareStates()
         {
             BrowserDataSource ds = load("b");
@@ -178,6 +194,7 @@ namespace LorraNo.Tests
             Assert.Equal("" + (3UL << 22), ds.getDayEventBitMap("dirk@corpd.example", "none", page(Day)));
             Assert.Equal("" + (3UL << 18), ds.getDayEventBitMap("current@current", "none", page(Day)));
             Assert.Equal("0", ds.getDayEventBitMap("dirk@corpd.example", "none", page(DateTime.Today.AddDays(-1))));
+            Assert.Equal("" + (3UL << 22), ds.getDayEventBitMap("team@corpd.example", "none", page(Day)));   // one member unresolvable
 
             // A cached chart starting today is read 48 characters (one day) further for tomorrow.
             char[] chart = new string('0', 1440).ToCharArray();

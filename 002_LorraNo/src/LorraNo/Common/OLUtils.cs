@@ -381,8 +381,8 @@ public static String attachmentDirFromDateAndId(DateTime dt, String itemid)
     return subdir + "\\" + md5sum;
 }
 /// <summary>
-/// Recipients is 1-based, so the index is 1..Count; -1 means not found. The comparison is
-/// case-sensitive.
+/// Recipients is 1-based, so the index is 1..Count; -1 means not found. The comparison ignores
+/// case.
 /// </summary>
 public static int findAttendeeIndex(AppointmentItem item,string email)
 {
@@ -391,7 +391,7 @@ public static int findAttendeeIndex(AppointmentItem item,string email)
         try
         {
             String email1 = OLUtils.emailFromRecipient(item.Recipients[i]);
-            if (email1 != null && email.Equals(email1))
+            if (email1 != null && email.Equals(email1, StringComparison.OrdinalIgnoreCase))
             {
                 return i;
             }

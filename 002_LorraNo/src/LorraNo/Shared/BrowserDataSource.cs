@@ -251,7 +251,7 @@ namespace LorraNo.Shared
                         {
                             Recipient recipient = newMail.Recipients.Add(tokens[i]);
                             if (i == 0) {
-                                shareWithName = (c != null) ? c.fname: tokens[1];                                
+                                shareWithName = (c != null) ? c.fname: tokens[0];                                
                                 recipient.Type = (int)OlMailRecipientType.olTo;
                             }
                             else {
@@ -313,7 +313,7 @@ namespace LorraNo.Shared
                     {
                         Recipient recipient = newMail.Recipients.Add(emails[i]);
                         if (i == 0) {
-                            shareWithName = (contact != null) ? contact.fname : emails[1];
+                            shareWithName = (contact != null) ? contact.fname : emails[0];
                             recipient.Type = (int)OlMailRecipientType.olTo;
                         }
                         else {
@@ -322,6 +322,7 @@ namespace LorraNo.Shared
                     }
                 }
 
+                contact = Contact.fromEmailNoLock(catalog, emails[0]); // the primary (To) recipient
                 long now = TimeConverter.dateTimeToSecond(DateTime.Now);
                 if ((notificationMailEnabled == true) && (contact != null) && (now - contact.lastNote > 2592000))
                 {

@@ -115,9 +115,9 @@ namespace LorraNo.Shared
                     }
                     else
                     {
-                        // An unresolved member falls back to the cache, whose miss path queries
-                        // m_email rather than this member.
-                        busyMap |= getOLDayBusyMap(email);
+                        // An unresolved member gives what the cache holds for it, or nothing.
+                        BusyMap cached = BusyMapCache.instance().getBusyMap(email, m_date);
+                        busyMap |= (cached != null) ? bigmapFromCaheEntry(cached, m_date) : 0;
                     }
                     count++;
                 }
