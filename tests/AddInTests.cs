@@ -59,7 +59,8 @@ namespace LorraNo.Tests
     { 'Name': 'Calendar', 'DefaultItemType': 'olAppointmentItem' }, { 'Name': 'Tasks', 'DefaultItemType': 'olTaskItem' },
     { 'Name': 'Contacts', 'DefaultItemType': 'olContactItem', 'Items': [
       { 'Kind': 'Contact', 'FirstName': 'Bob', 'LastName': 'Ray', 'Email1Address': 'bob@corp.example' },
-      { 'Kind': 'Contact', 'FirstName': 'Eve', 'LastName': 'Stone', 'Email1Address': 'Eve@Partner.example' } ] } ] } ]
+      { 'Kind': 'Contact', 'FirstName': 'Eve', 'LastName': 'Stone', 'Email1Address': 'Eve@Partner.example' },
+      { 'Kind': 'Contact', 'FirstName': 'Robert', 'LastName': 'Ray', 'Email1Address': 'BOB@CORP.EXAMPLE', 'Email2Address': 'robert@ray.example' } ] } ] } ]
 }";
     }
 
@@ -81,9 +82,9 @@ namespace LorraNo.Tests
             ContactFetcher fetcher = new ContactFetcher();
             using (DBCatalog catalog = CatalogFactory.catalog())
             {
-                catalog.fetch(fetcher, Contact.SQL_GET_CONTACT + " WHERE email in ('bob@corp.example', 'eve@partner.example')");
+                catalog.fetch(fetcher, Contact.SQL_GET_CONTACT + " WHERE email in ('bob@corp.example', 'eve@partner.example', 'robert@ray.example')");
             }
-            Assert.Equal(2, fetcher.count());
+            Assert.Equal(3, fetcher.count());
             Assert.Equal("Ray", ((Contact)fetcher.getCalObject(0)).lname);
         }
 

@@ -28,7 +28,7 @@ namespace LorraNo.Tests
         const string Items = @"
       { 'Kind': 'Mail', 'EntryID': 'a7-cc', 'Subject': 'Budget', 'Body': 'Numbers.', 'SenderName': 'Bob Ray', 'SenderEmailAddress': 'bob@arch7.example',
         'ReceivedTime': 'DAYT09:15:00', 'Recipients': [ { 'Name': 'Ann Lee', 'Address': 'ann@arch7.example', 'Type': 1 },
-          { 'Name': 'Cleo Moss', 'Address': 'cleo@arch7.example', 'Type': 2 }, { 'Name': 'Dee Fox', 'Address': 'dee@arch7.example', 'Type': 2 } ] },
+          { 'Name': 'Moss, Cleo', 'Address': 'cleo@arch7.example', 'Type': 2 }, { 'Name': 'Dee Fox', 'Address': 'dee@arch7.example', 'Type': 2 } ] },
       { 'Kind': 'Mail', 'EntryID': 'a7-att', 'Subject': 'Files', 'SenderName': 'Bob Ray', 'SenderEmailAddress': 'bob@arch7.example', 'ReceivedTime': 'DAYT10:00:00',
         'Attachments': [ { 'FileName': 'report.txt', 'Content': 'r' }, { 'FileName': 'image001.png', 'Content': 'logo' },
           { 'FileName': '..\\..\\evil.txt', 'Content': 'e' }, { 'FileName': '../up.txt', 'Content': 'u' }, { 'FileName': '..', 'Content': 'd' } ] },

@@ -91,6 +91,7 @@ namespace LorraNo.Tests
                 colleague.addEmailPair("carl@corpa.example", "carla@gmail.example", "Carl", "Nine");
                 Assert.NotNull(LorraNoClient.sendRequest(colleague));
                 BrowserDataSource ds = load("a");
+                Assert.True(ds.setProperties("gmail=MeA@Gmail.example"));   // typed with capitals
                 contact("carl@corpa.example", "none", 0);
                 contact("dana@othera.example", "none", 0);
                 LorraNoSyncer syncer = new LorraNoSyncer();

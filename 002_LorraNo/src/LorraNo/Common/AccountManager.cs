@@ -79,7 +79,7 @@ namespace LorraNo.Common
 
                 Contact user = getCurrentUser();
                 RegisterReq req = new RegisterReq();
-                String mygmail = Property.getStringProperty("gmail");
+                String mygmail = Property.getStringProperty("gmail").ToLower();
                 int total = 0;
                 foreach (Account account in m_session.Accounts)
                 {

@@ -156,9 +156,9 @@ namespace LorraNo.Common
         }
 
         /// <summary>
-        /// Strips one leading and one trailing quote, then joins comma parts with spaces, e.g.
-        /// "'Doe, John'" becomes "Doe  John". The first part keeps any surrounding spaces, so the
-        /// result may hold a double space. Throws on a null name.
+        /// Strips one leading and one trailing quote, then puts the parts after the first comma
+        /// before the first part, as Contact.getName() gives it, e.g. "'Doe, John'" becomes
+        /// "John Doe". Throws on a null name.
         /// </summary>
         public static String normalizeName(String aName)
         {
@@ -177,13 +177,13 @@ namespace LorraNo.Common
                 String rest = "";
                 for (int i = 1; i < components.Length; i++)
                 {
-                    rest += components[i];
+                    rest += components[i].Trim();
                     if (i < components.Length - 1)
                     {
                         rest += " ";
                     }
                 }
-                aName = first + " " + rest;
+                aName = rest + " " + first;
             }
             return aName;
         }
@@ -207,8 +207,7 @@ namespace LorraNo.Common
                         continue;
                     }
                     Contact c = Contact.getContact(email, aName, false/*catalog*/);
-                    // Matches by display name, so this depends on getContact returning the same
-                    // name that appears in the CC text.
+                    // Matches by name: extractCC gives the CC text's names in getName()'s form.
                     if (ccSet.Contains(c.getName()))
                     {
                         continue;

@@ -47,12 +47,12 @@ namespace LorraNo.Shared
         long lastAddrSyncTime;
 
         /// <summary>
-        /// Accepts only addresses not yet collected in this pass. The match is case-sensitive, so
-        /// two casings of one address both pass.
+        /// Accepts only addresses not yet collected in this pass. The keys are Contact.email, which
+        /// is lower case, so two casings of one address are one.
         /// </summary>
         public bool acceptContact(Dictionary<string, Contact> contacts, string email)
         {
-            return !contacts.ContainsKey(email); 
+            return !contacts.ContainsKey(email.ToLower()); 
         }
 
         /// <summary>
