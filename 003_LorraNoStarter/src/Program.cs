@@ -161,8 +161,7 @@ namespace LorraNo.Starter
             }
             if (dlg.InvokeRequired)
             {
-                SetInvisileCallback d = new SetInvisileCallback(hideDialog);
-                dlg.Invoke(d);
+                dlg.Invoke(new SetInvisileCallback(() => dlg.Visible = false));
             }
             else
             {

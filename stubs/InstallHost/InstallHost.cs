@@ -37,7 +37,12 @@ namespace InstallHost
                     continue;
                 }
                 Installer installer = (Installer)Activator.CreateInstance(type);
-                installer.Context = new InstallContext(null, parameters.ToArray());
+                installer.Context = new InstallContext();
+                foreach (string parameter in parameters)
+                {
+                    // Set as given: Mono's InstallContext lower-cases the values it parses.
+                    installer.Context.Parameters[parameter.Split('=')[0]] = parameter.Substring(parameter.IndexOf('=') + 1);
+                }
                 IDictionary state = new Hashtable();
                 if (uninstall)
                 {

@@ -87,7 +87,8 @@ namespace OutlookStandIn
     /// An address book entry: an Exchange user (with a Calendar of busy times), an Exchange
     /// distribution list (with Members, their addresses), or with Type "SMTP" a one-off address or
     /// a contact's. An Exchange entry's Address is its X.500 address, by default
-    /// "/o=Exchange/cn=" and its SMTP address.
+    /// "/o=Exchange/cn=" and the part of its SMTP address before '@', so, as in Exchange, it
+    /// holds no SMTP address.
     /// </summary>
     public class Entry : AddressEntry, ExchangeUser, ExchangeDistributionList
     {
@@ -101,7 +102,7 @@ namespace OutlookStandIn
 
         public string Address
         {
-            get { return address ?? (Type == "EX" ? "/o=Exchange/cn=" + PrimarySmtpAddress : PrimarySmtpAddress); }
+            get { return address ?? (Type == "EX" ? "/o=Exchange/cn=" + PrimarySmtpAddress?.Split('@')[0] : PrimarySmtpAddress); }
             set { address = value; }
         }
 
