@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using Google.GData.Extensions;
 using LorraNo.Catalog;
@@ -49,6 +50,36 @@ namespace LorraNo.Tests
         internal static void pass(object syncer)
         {
             syncer.GetType().GetMethod("doSync", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance, null, Type.EmptyTypes, null).Invoke(syncer, null);
+        }
+
+        internal static OutlookStandIn.Fold folder(Outlook.Application app, string name)
+        {
+            return ((OutlookStandIn.Mailbox)app.Session).Folders[0].Folders.First(f => f.Name == name);
+        }
+
+        /// <summary>
+        /// Runs bin/LorraNoServer.exe, as the page's host finds it running, until disposed.
+        /// </summary>
+        internal sealed class Server : IDisposable
+        {
+            readonly System.Diagnostics.Process process;
+            internal readonly string token;
+
+            internal Server()
+            {
+                string port = Helpers.Utils.userDataPath() + "\\.port";
+                File.Delete(port);
+                Helpers.Utils.removeShutdownFile();
+                process = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("mono", "\"" + Path.Combine(Path.GetDirectoryName(typeof(LorraNo.Shared.BrowserDataSource).Assembly.Location), "LorraNoServer.exe") + "\"") { UseShellExecute = false });
+                for (int i = 0; i < 100 && (Helpers.Utils.readLineFromFile(port) ?? "").IndexOf('\n') < 0; i++) System.Threading.Thread.Sleep(100);
+                token = File.ReadAllText(port).Split('\n')[1];
+            }
+
+            public void Dispose()
+            {
+                Helpers.Utils.shutdownServer();
+                process.WaitForExit(10000);
+            }
         }
 
         internal const string Mailbox = @"{

@@ -36,11 +36,6 @@ namespace LorraNo.Tests
       { 'Kind': 'Mail', 'EntryID': 'a7-inv', 'Subject': 'Request to share calendar availability via LorraNo', 'SenderEmailAddress': 'bob@arch7.example', 'ReceivedTime': 'DAYT12:00:00' },
       { 'Kind': 'Meeting', 'EntryID': 'a7-mt', 'Subject': 'Plan', 'SenderName': 'Bob Ray', 'SenderEmailAddress': 'bob@arch7.example', 'ReceivedTime': 'DAYT13:00:00' }";
 
-        static OutlookStandIn.Fold folder(Microsoft.Office.Interop.Outlook.Application app, string name)
-        {
-            return ((OutlookStandIn.Mailbox)app.Session).Folders[0].Folders.First(f => f.Name == name);
-        }
-
         /// <summary>
         /// One archive (and expiry) pass of a new builder, as after a start of Outlook, over the
         /// whole history.
@@ -69,7 +64,7 @@ namespace LorraNo.Tests
                 "Date:           Mon, 05 Mar 2012 " + new DateTime(2012, 3, 5, 9, 15, 0).ToUniversalTime().ToString("HH:mm:ss") + " GMT\n" +
                 "message-id:     a7-cc\nSubject:        Budget\nMessageType:    email\n" +
                 "ThreadId:       " + Path.GetFileNameWithoutExtension(cc) + "\nConversationTopic:Budget\n" +
-                "GroupId:        " + folder(app, "Inbox").Items[0].ConversationIndex + "\n\nNumbers.\n",
+                "GroupId:        " + Host.folder(app, "Inbox").Items[0].ConversationIndex + "\n\nNumbers.\n",
                 File.ReadAllText(cc).TrimStart('\uFEFF').Replace(Environment.NewLine, "\n"));
             Assert.Contains("Attachment:     report.txt,..\\..\\evil.txt,../up.txt,..", File.ReadAllText(texts.Single(t => File.ReadAllText(t).Contains("a7-att"))));
             string atts = day + OLUtils.calculateMD5Hash("a7-att");
@@ -108,9 +103,9 @@ namespace LorraNo.Tests
             string day = Helpers.Utils.userDataPath() + "/mroot/2012/04/03/";
             string text = Directory.GetFiles(day, "*.txt").Single(t => File.ReadAllText(t).Contains("a7-old"));
             Assert.True(File.Exists(Path.ChangeExtension(text, ".msg")));
-            Assert.Equal(new[] { "a7-new" }, folder(app, "Inbox").Items.Select(i => i.EntryID));
-            Assert.Equal(new[] { "a7-del", "a7-old" }, folder(app, "Deleted Items").Items.Select(i => i.EntryID));
-            Assert.Equal(new[] { "a7-junk" }, folder(app, "Junk E-mail").Items.Select(i => i.EntryID));
+            Assert.Equal(new[] { "a7-new" }, Host.folder(app, "Inbox").Items.Select(i => i.EntryID));
+            Assert.Equal(new[] { "a7-del", "a7-old" }, Host.folder(app, "Deleted Items").Items.Select(i => i.EntryID));
+            Assert.Equal(new[] { "a7-junk" }, Host.folder(app, "Junk E-mail").Items.Select(i => i.EntryID));
         }
 
         [Fact]

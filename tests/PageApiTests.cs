@@ -90,38 +90,13 @@ namespace LorraNo.Tests
         }
 
 
-        /// <summary>
-        /// Runs bin/LorraNoServer.exe, as the page's host finds it running, until disposed.
-        /// </summary>
-        sealed class Server : IDisposable
-        {
-            readonly System.Diagnostics.Process process;
-            internal readonly string token;
-
-            internal Server()
-            {
-                string port = Helpers.Utils.userDataPath() + "\\.port";
-                File.Delete(port);
-                Helpers.Utils.removeShutdownFile();
-                process = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("mono", "\"" + Path.Combine(Path.GetDirectoryName(typeof(BrowserDataSource).Assembly.Location), "LorraNoServer.exe") + "\"") { UseShellExecute = false });
-                for (int i = 0; i < 100 && (Helpers.Utils.readLineFromFile(port) ?? "").IndexOf('\n') < 0; i++) System.Threading.Thread.Sleep(100);
-                token = File.ReadAllText(port).Split('\n')[1];
-            }
-
-            public void Dispose()
-            {
-                Helpers.Utils.shutdownServer();
-                process.WaitForExit(10000);
-            }
-        }
-
         [Fact]
         public void CreateScheduleOpensMeetingWithConference()
         {
             Outlook.Application app = Host.load(Mailbox);
             BrowserDataSource p = page(app);
             p.setProperties("use_lorrano_conf=false\ndialin_number=555-0100\nconf_passcode=4242");
-            using (new Server())
+            using (new Host.Server())
             {
                 bool made = false;
                 string window = shown(() => made = p.createSchedule("true\nPlanning\nagenda\n30\nann@pageapi.example\nbob@pageapi.example"));
@@ -202,12 +177,7 @@ namespace LorraNo.Tests
 
             Assert.True(p.setMailReminder("PAMAIL1\n0"));
             Assert.Equal("", p.getMailReminders("" + day2));
-            Assert.DoesNotContain((OutlookStandIn.Item)appt, folder(app, "Calendar").Items);
-        }
-
-        internal static OutlookStandIn.Fold folder(Outlook.Application app, string name)
-        {
-            return ((OutlookStandIn.Mailbox)app.Session).Folders[0].Folders.First(f => f.Name == name);
+            Assert.DoesNotContain((OutlookStandIn.Item)appt, Host.folder(app, "Calendar").Items);
         }
 
         [Fact]
@@ -231,7 +201,7 @@ namespace LorraNo.Tests
             Assert.True(p.showItemByEntryId("PAMAIL1", date, md5));
 
             Outlook.MailItem expired = (Outlook.MailItem)app.Session.GetItemFromID("PAMEET1");
-            Assert.DoesNotContain((OutlookStandIn.Item)expired, folder(app, "Inbox").Items);
+            Assert.DoesNotContain((OutlookStandIn.Item)expired, Host.folder(app, "Inbox").Items);
             expired.Delete();   // emptied from Deleted Items too
             date = string.Format("{0:r}", expired.ReceivedTime.ToUniversalTime());
             md5 = ItemWrapper.itemMd5(ItemWrapper.toMail(expired));
@@ -252,7 +222,7 @@ namespace LorraNo.Tests
             Assert.True(p.validateGmail(gmail, "right"));
             Assert.Equal("", p.getNotification());
 
-            using (Server server = new Server())
+            using (Host.Server server = new Host.Server())
             {
                 Assert.Equal(server.token, p.getHttpToken());
             }

@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using Community.CsharpSqlite.SQLiteClient;
 using Google.GData.Extensions;
 using LorraNo.Catalog;
@@ -81,11 +79,7 @@ namespace LorraNo.Tests
         [Fact]
         public void ServiceRegistersResolvesGmailAndSharesTheCalendar()
         {
-            Utils.removeShutdownFile();
-            File.Delete(Data + ".port");
-            Process.Start(new ProcessStartInfo("mono", "\"" + StarterTests.Bin + "LorraNoServer.exe\"") { UseShellExecute = false });
-            for (int i = 0; i < 100 && (Utils.readLineFromFile(Data + ".port") ?? "").Trim().IndexOf('\n') < 0; i++) Thread.Sleep(100);
-            try
+            using (new Host.Server())
             {
                 RegisterReq colleague = new RegisterReq();
                 colleague.addEmailPair("carl@corpa.example", "carla@gmail.example", "Carl", "Nine");
@@ -101,11 +95,9 @@ namespace LorraNo.Tests
 
                 Assert.True(ds.shareCalendarWith("carl@corpa.example"));
                 Assert.True(ds.shareCalendarWith("dana@othera.example"));
-                string saved = Path.GetTempFileName();
-                OutlookStandIn.Mailbox.save(ds_app, saved);
-                JObject notice = (JObject)JObject.Parse(File.ReadAllText(saved)).SelectToken("Folders[0].Folders[?(@.Name=='Sent Items')].Items[0]");
-                Assert.Contains("Sam Share is sharing", (string)notice["Subject"]);
-                Assert.StartsWith("Dear carl", (string)notice["Body"]);
+                OutlookStandIn.Item notice = Host.folder(ds_app, "Sent Items").Items[0];
+                Assert.Contains("Sam Share is sharing", notice.Subject);
+                Assert.StartsWith("Dear carl", notice.Body);
                 Host.pass(syncer);
                 Contact carl = Contact.fromEmail("carl@corpa.example"), dana = Contact.fromEmail("dana@othera.example");
                 Assert.Equal("carla@gmail.example", carl.gmail);
@@ -113,10 +105,6 @@ namespace LorraNo.Tests
                 Assert.Equal("freebusy", acl("mea@gmail.example", "carla@gmail.example"));
                 Assert.Equal("none", dana.gmail);
                 Assert.Equal(Contact.ShareState.markedToShare, dana.sharedTo);
-            }
-            finally
-            {
-                Utils.shutdownServer();
             }
         }
 
@@ -130,7 +118,7 @@ namespace LorraNo.Tests
             Assert.True(ds.shareCalendarWith("stranger@corpe.example"));
             Assert.True(ds.shareCalendarWith("olaf@corpe.example"));
             Assert.True(ds.shareCalendarWith("quinn@corpe.example\nolaf@corpe.example"));   // Olaf was told a moment ago, Quinn never
-            Assert.Equal(new[] { "Dear olaf,", "Dear quinn," }, PageApiTests.folder(ds_app, "Sent Items").Items.Select(m => m.Body.Split('\r', '\n')[0]));
+            Assert.Equal(new[] { "Dear olaf,", "Dear quinn," }, Host.folder(ds_app, "Sent Items").Items.Select(m => m.Body.Split('\r', '\n')[0]));
             Assert.NotEqual(0, Contact.fromEmail("quinn@corpe.example").lastNote);
         }
 
