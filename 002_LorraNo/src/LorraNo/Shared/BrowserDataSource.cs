@@ -295,7 +295,7 @@ namespace LorraNo.Shared
 
             using (DBCatalog catalog = CatalogFactory.catalog())
             {
-                Contact contact = null;
+                Contact contact = null, primary = null;
                 notificationMailEnabled = LorraNo.Catalog.Property.getBoolPropertyNoLock(catalog, "notify_share");
                 for (int i = 0; i < emails.Length; ++i)
                 {
@@ -313,6 +313,7 @@ namespace LorraNo.Shared
                     {
                         Recipient recipient = newMail.Recipients.Add(emails[i]);
                         if (i == 0) {
+                            primary = contact;
                             shareWithName = (contact != null) ? contact.fname : emails[0];
                             recipient.Type = (int)OlMailRecipientType.olTo;
                         }
@@ -322,7 +323,7 @@ namespace LorraNo.Shared
                     }
                 }
 
-                contact = Contact.fromEmailNoLock(catalog, emails[0]); // the primary (To) recipient
+                contact = primary; // the primary (To) recipient
                 long now = TimeConverter.dateTimeToSecond(DateTime.Now);
                 if ((notificationMailEnabled == true) && (contact != null) && (now - contact.lastNote > 2592000))
                 {
