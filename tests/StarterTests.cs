@@ -112,6 +112,7 @@ namespace LorraNo.Tests
         [Fact]
         public void UpdaterReadsDownloadInfoAndChecksMd5()
         {
+            Assert.StartsWith("https://", Updater.versionUrl);   // the built-in info, and with it the MD5, comes over TLS
             byte[] msi = new byte[] { 1, 2, 3, 4 };
             string md5 = BitConverter.ToString(System.Security.Cryptography.MD5.Create().ComputeHash(msi)).Replace("-", "");
             string port = "" + new Random().Next(20000, 30000);

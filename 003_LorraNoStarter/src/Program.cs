@@ -100,9 +100,10 @@ namespace LorraNo.Starter
                 Helpers.Utils.MoveFileEx(updaterFile, null, Helpers.Utils.MoveFileFlags.MOVEFILE_DELAY_UNTIL_REBOOT);
                 Helpers.Utils.MoveFileEx(targetInitDll, null, Helpers.Utils.MoveFileFlags.MOVEFILE_DELAY_UNTIL_REBOOT);
             }
-            catch (Exception)
+            catch (Exception e)
             {
-
+                Helpers.Log.error("makeUpdater:" + e.Message);
+                return null;
             }
             return updaterFile;
         }
@@ -182,18 +183,16 @@ namespace LorraNo.Starter
 
         public String readAsString()
         {
-            System.Net.WebClient wc = new System.Net.WebClient();
-            wc.Headers.Add("user-agent", "Mozilla/4.0 (compatible; MSIE 6.0; Windows NT 5.2; .NET CLR 1.0.3705;)");
+            using (System.Net.WebClient wc = new System.Net.WebClient())
+            {
+                wc.Headers.Add("user-agent", "Mozilla/4.0 (compatible; MSIE 6.0; Windows NT 5.2; .NET CLR 1.0.3705;)");
 
-            var stream = wc.OpenRead(url);
-            System.IO.StreamReader sr = new System.IO.StreamReader(stream);
-
-            var str = sr.ReadToEnd();
-
-            stream.Close();
-            sr.Close();
-
-            return str;
+                using (var stream = wc.OpenRead(url))
+                using (System.IO.StreamReader sr = new System.IO.StreamReader(stream))
+                {
+                    return sr.ReadToEnd();
+                }
+            }
         }
 
         public bool downloadToPath(String target)

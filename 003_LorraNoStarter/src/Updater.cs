@@ -14,7 +14,7 @@ namespace LorraNo.Starter
     }
     public class Updater
     {
-        public const String versionUrl = "http://updates.example/download_info.txt";
+        public const String versionUrl = "https://updates.example/download_info.txt";
         private String installDir;
 
         public Updater(String installDir)
