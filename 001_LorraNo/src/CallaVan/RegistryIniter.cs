@@ -22,6 +22,7 @@ namespace CallaVan
             if (rkey != null)
             {
                 rkey.SetValue("LorraNoLauncher", "\"" +installPath + "Starter.exe\" /start");
+                rkey.Close();
             }
         }
 
@@ -40,6 +41,7 @@ namespace CallaVan
             {
                 writeLog(installPath, e.Message);
             }
+            rkey.Close();
         }
 
         private void setRegistry07()
@@ -61,8 +63,8 @@ namespace CallaVan
             if (ikey != null)
             {
                 ikey.SetValue("LorraNo07.EventFormRegion", "=LorraNo07");
+                ikey.Close();
             }
-            ikey.Close();
         }
 
         private void setRegistry10()
@@ -85,8 +87,8 @@ namespace CallaVan
             if (ikey != null)
             {
                 ikey.SetValue("LorraNo10.EventFormRegion", "=LorraNo10");
+                ikey.Close();
             }
-            ikey.Close();
         }
 
         public void setRegistry()
@@ -139,6 +141,7 @@ namespace CallaVan
             catch (Exception )
             {
             }
+            ikey.Close();
         }
 
         private static void unsetRegistry10()
@@ -184,6 +187,7 @@ namespace CallaVan
             string manifest = rkey.GetValue("Manifest").ToString();
             if (manifest.Length < 10)
             {
+                rkey.Close();
                 return null;
             }
             manifest = manifest.Substring(8).Replace('/', '\\');

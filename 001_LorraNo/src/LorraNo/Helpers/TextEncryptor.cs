@@ -138,8 +138,11 @@ namespace LorraNo.Helpers
 			// or equal to the cipher text length
 			byte[] plainTextBytes = new byte[cipherTextBytes.Length];
 
-			// perform the actual decryption by reading on the CryptoStream object
-			int decryptedByteCount = cryptoStream.Read(plainTextBytes, 0, plainTextBytes.Length);
+			// perform the actual decryption by reading on the CryptoStream object until it is drained,
+			// as one Read may return only part of the text
+			int decryptedByteCount = 0, read;
+			while ((read = cryptoStream.Read(plainTextBytes, decryptedByteCount, plainTextBytes.Length - decryptedByteCount)) > 0)
+				decryptedByteCount += read;
 
 			// close up our streams
 			memoryStream.Close();
