@@ -45,11 +45,12 @@ namespace LorraNo.Tests
         }
 
         /// <summary>
-        /// One pass of a syncer (its protected doSync), without DataSyncer's start delay.
+        /// One pass of a syncer (its protected doSync), without DataSyncer's start delay; true when
+        /// the pass counts as done.
         /// </summary>
-        internal static void pass(object syncer)
+        internal static bool pass(object syncer)
         {
-            syncer.GetType().GetMethod("doSync", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance, null, Type.EmptyTypes, null).Invoke(syncer, null);
+            return (bool)syncer.GetType().GetMethod("doSync", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance, null, Type.EmptyTypes, null).Invoke(syncer, null);
         }
 
         internal static OutlookStandIn.Fold folder(Outlook.Application app, string name)
@@ -117,6 +118,9 @@ namespace LorraNo.Tests
             }
             Assert.Equal(3, fetcher.count());
             Assert.Equal("Ray", ((Contact)fetcher.getCalObject(0)).lname);
+
+            Outlook.Application unreadable = Host.load(Host.Mailbox.Replace("{ 'Name': 'Contacts', ", "{ "));
+            Assert.False(Host.pass(new LorraNo.Shared.Ol2DBSyncer(unreadable.Session)), "a contact folder that cannot be read fails the pass");
         }
 
         [Fact]
@@ -141,6 +145,36 @@ namespace LorraNo.Tests
             other.Join();
             Assert.Equal(new[] { "first", "second" }, order);
             Assert.Equal("x", Property.getStringProperty("lock_test"));
+        }
+
+        [Fact]
+        public void CommitWaitsWhileAnotherConnectionReads()
+        {
+            CatalogFactory.catalog().Dispose();   // the file exists
+            Community.CsharpSqlite.SQLiteClient.SqliteConnection reader = new Community.CsharpSqlite.SQLiteClient.SqliteConnection();
+            reader.ConnectionString = "Version=3,uri=file:" + new DBRootLocator().getRootDir() + new CatalogKey("catalog").toRelativePath();
+            reader.Open();
+            Action<string> exec = sql => { using (var c = reader.CreateCommand()) { c.CommandText = sql; c.ExecuteNonQuery(); } };
+            exec("BEGIN");
+            exec("SELECT count(*) FROM properties");   // holds a read lock until COMMIT
+            Thread done = new Thread(() => { Thread.Sleep(150); exec("COMMIT"); });
+            done.Start();
+            string value = "" + DateTime.Now.Ticks;
+            using (DBCatalog catalog = CatalogFactory.catalog())
+            {
+                catalog.execSimple("insert or replace into properties (key,value) values('commit_test', '" + value + "')");
+            }
+            done.Join();
+            using (var c = reader.CreateCommand())
+            {
+                c.CommandText = "SELECT value FROM properties WHERE key='commit_test'";
+                using (var r = c.ExecuteReader())
+                {
+                    Assert.True(r.Read());
+                    Assert.Equal(value, r.GetString(0));
+                }
+            }
+            reader.Close();
         }
 
         [Fact]

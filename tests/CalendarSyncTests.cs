@@ -130,6 +130,7 @@ namespace LorraNo.Tests
             Outlook.AppointmentItem mine = calendar(app)["O8 single"];
             mine.Location = "Room 9";
             mine.Start = day.AddHours(5);
+            mine.ReminderSet = false;
             mine.Save();
             EventEntry theirs = google()["G8 single"];
             theirs.Title.Text = "G8 single v2";
@@ -143,6 +144,7 @@ namespace LorraNo.Tests
             Dictionary<string, EventEntry> g = google();
             Assert.Equal(4, g.Count);
             Assert.Equal(new object[] { "Room 9", day.AddHours(5) }, new object[] { g["O8 single"].Locations[0].ValueString, g["O8 single"].Times[0].StartTime });
+            Assert.Null(g["O8 single"].Reminder);
             Dictionary<string, Appointment> ol = calendar(app);
             Assert.Equal(6, ol.Count);
             Assert.Equal(new[] { "zed8@partner.example" }, ol["G8 single v2"].Recipients.Select(r => r.Address));

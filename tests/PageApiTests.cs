@@ -24,7 +24,7 @@ namespace LorraNo.Tests
       { 'Kind': 'Meeting', 'EntryID': 'PAMEET1', 'Subject': 'Review', 'SenderName': 'Carl Quinn', 'SenderEmailAddress': 'carl@pageapi.example',
         'ReceivedTime': '2031-05-07T10:00:00', 'CreationTime': '2031-05-07T10:00:00' },
       { 'Kind': 'Mail', 'EntryID': 'PAMAIL1', 'Subject': 'Budget plan', 'Body': 'See the sheet.', 'SenderName': 'Vale, Dora',
-        'SenderEmailAddress': 'dvale@pageapi.example', 'ReceivedTime': '2031-05-06T09:15:00', 'CreationTime': '2031-05-06T09:15:00',
+        'SenderEmailAddress': 'DVale@PageApi.example', 'ReceivedTime': '2031-05-06T09:15:00', 'CreationTime': '2031-05-06T09:15:00',
         'Recipients': [ { 'Name': 'Pia Page', 'Address': 'pia@pageapi.example', 'Type': 1 } ],
         'Attachments': [ { 'FileName': 'sheet.csv', 'Content': 'a,b' } ] } ] },
     { 'Name': 'Sent Items' }, { 'Name': 'Deleted Items' }, { 'Name': 'Drafts' },
@@ -54,6 +54,10 @@ namespace LorraNo.Tests
             Assert.Equal(new[] { "carl@pageapi.example", "quentin@pageapi.example" }, emails(p.getContactsByHint("Carl")));
             Assert.Equal(new[] { "quentin@pageapi.example" }, emails(p.getContactsByHint("quen")));
             Assert.Equal(new[] { "dvale@pageapi.example" }, emails(p.getContactsByHint("Dora")));
+            using (DBCatalog catalog = CatalogFactory.catalog())
+            {
+                Assert.Equal("dvale@pageapi.example", catalog.stringFromQueryString("select email from contact where email='DVale@PageApi.example'"));
+            }
             Assert.StartsWith("current@current,none,Pia,Page,", p.getCurrentUser());
         }
 

@@ -156,7 +156,9 @@ namespace LorraNo.Tests
             StateControl.instance.syncAcls = false;
             GCalBusyFreeSyncer syncer = new GCalBusyFreeSyncer();
 
-            Host.pass(syncer);
+            System.Globalization.CultureInfo culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+            System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("th-TH");   // Buddhist years
+            try { Host.pass(syncer); } finally { System.Threading.Thread.CurrentThread.CurrentCulture = culture; }
             Assert.Equal((1UL << 18) | (1UL << 19), GCalBusyFreeCache.instance.getBusyMap("mec@gmail.example", Day));
             Assert.Equal(7UL << 28, GCalBusyFreeCache.instance.getBusyMap("carlc@gmail.example", Day));
             Contact carl = Contact.fromEmail("carl@corpc.example");

@@ -218,7 +218,7 @@ namespace OutlookStandIn
         public OlSensitivity Sensitivity { get; set; }
         public OlBusyStatus BusyStatus { get; set; } = OlBusyStatus.olBusy;
         public OlMeetingStatus MeetingStatus { get; set; }
-        public bool ReminderSet { get; set; }
+        public bool ReminderSet { get; set; } = true;   // Outlook's default reminder is on
         public int ReminderMinutesBeforeStart { get; set; }
         public bool ReminderPlaySound { get; set; }
         public Pattern Recurrence { get; set; }

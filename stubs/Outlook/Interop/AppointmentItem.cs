@@ -30,7 +30,7 @@ namespace Microsoft.Office.Interop.Outlook
 		Recipients Recipients { get; }
 		int ReminderMinutesBeforeStart { get; set; }
 		bool ReminderPlaySound { set; }
-		bool ReminderSet { set; }
+		bool ReminderSet { get; set; }
 		/// <summary>
 		/// Display names of the required attendees, separated by "; ".
 		/// </summary>

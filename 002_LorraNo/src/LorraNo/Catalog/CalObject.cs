@@ -67,7 +67,7 @@ namespace LorraNo.Catalog
             {
                 String msg = e.Message;
             }
-            return true;
+            return false;
         }
 
         public bool execUpdate(SqliteCommand cmd)

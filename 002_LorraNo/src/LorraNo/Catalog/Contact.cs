@@ -122,7 +122,7 @@ namespace LorraNo.Catalog
         public Contact(long id, String email, String displayName)
             : base(id)
         {
-            m_email = email;
+            m_email = email == null ? null : email.ToLower();
             parseName(displayName);
 
         }

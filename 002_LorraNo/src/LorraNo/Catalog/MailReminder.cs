@@ -113,13 +113,9 @@ namespace LorraNo.Catalog
             return String.Format(SQL_LOOKUP_MAIL_REMINDER, sqlText(m_mailId));
         }
 
-        /// <summary>
-        /// Returns a PropertyFetcher, not MailReminderFetcher, so rows are not bound through
-        /// MailReminderBinder here.
-        /// </summary>
         public override CalObjectFetcher createFetcher()
         {
-            return new PropertyFetcher();
+            return new MailReminderFetcher();
         }
 
         public override SingleCalObjectFetcher createSingleFetcher()

@@ -296,13 +296,17 @@ namespace LorraNo.Catalog
             int intervalMonth = intervalFromInfo(m_patternInfo);
             DateTime rEnd = getEndDate();
             DateTime curMonthOcurr = firstMatchByMonthlyDate(evtStart, match, getStartDate());
+            DateTime firstOcurr = curMonthOcurr;
+            int months = 0;
             do
             {
                 if (curMonthOcurr == match)
                 {
                     return curMonthOcurr;
                 }
-                curMonthOcurr = curMonthOcurr.AddMonths(intervalMonth);
+                // Counted from the first occurrence, so a day clamped in a short month is not kept.
+                months += intervalMonth;
+                curMonthOcurr = firstOcurr.AddMonths(months);
             } while (curMonthOcurr < rEnd && curMonthOcurr <= match);
             throw new Exception("No match date found");
 
@@ -319,13 +323,17 @@ namespace LorraNo.Catalog
             DateTime rEnd = getEndDate();
 
             DateTime curYearOcurr = firstMatchByMonthlyDate(evtStart, match, getStartDate());
+            DateTime firstOcurr = curYearOcurr;
+            int years = 0;
             do
             {
                 if (curYearOcurr == match)
                 {
                     return curYearOcurr;
                 }
-                curYearOcurr = curYearOcurr.AddYears(intervalYear);
+                // Counted from the first occurrence, so a 29 February clamped to the 28th is not kept.
+                years += intervalYear;
+                curYearOcurr = firstOcurr.AddYears(years);
             } while (curYearOcurr < rEnd && curYearOcurr <= match);
             throw new Exception("No match date found");
         }

@@ -54,22 +54,30 @@ namespace LorraNo.Catalog
         public void endTransaction()
         {
             // If BEGIN never succeeded there is nothing to commit or roll back, so no statement is
-            // sent.
+            // sent. A busy database is waited for as in beginTransaction.
             if (!m_inTransaction)
                 return;
-            try
+            for (int i = 0; i < RETRY; i++)
             {
-                using (SqliteCommand cmd = m_catalog.db.CreateCommand())
+                try
                 {
-                    cmd.CommandText = m_rollback ? "ROLLBACK" : "COMMIT";
-                    cmd.ExecuteNonQuery();
+                    using (SqliteCommand cmd = m_catalog.db.CreateCommand())
+                    {
+                        cmd.CommandText = m_rollback ? "ROLLBACK" : "COMMIT";
+                        cmd.ExecuteNonQuery();
+                        return;
+                    }
                 }
-            }
-            catch (Exception e)
-            {
-                Log.error("endTransaction():" + e.Message);
-                Log.error("endTransaction(): in transaction?" + m_inTransaction);
-                Log.error("beginTransaction():" + e.StackTrace);
+                catch (Exception e)
+                {
+                    if (i == RETRY - 1)
+                    {
+                        Log.error("endTransaction():" + e.Message);
+                        Log.error("endTransaction(): in transaction?" + m_inTransaction);
+                        Log.error("beginTransaction():" + e.StackTrace);
+                    }
+                }
+                Thread.Sleep(100);
             }
         }
 

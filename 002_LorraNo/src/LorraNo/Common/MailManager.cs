@@ -2,6 +2,7 @@ using System;
 using Microsoft.Office.Interop.Outlook;
 using LorraNo.Catalog;
 using LorraNo.Helpers;
+using Exception = System.Exception;
 
 namespace LorraNo.Common
 {
@@ -28,7 +29,7 @@ namespace LorraNo.Common
             // When the current user sent the mail, the first other recipient takes the sender's
             // place, so the record shows the other party.
             bool isCurrent = false;
-            if (AccountManager.instance.isCurrentUser(sender.email))
+            if (sender != null && AccountManager.instance.isCurrentUser(sender.email))
             {
                 isCurrent = true;
             }

@@ -165,9 +165,9 @@ namespace LorraNo.Common
             DateTime now = DateTime.Now;
             try
             {
-                // An all-day item is judged by its recurrence end date; GetRecurrencePattern on a
-                // non-recurring item may throw and land in the catch.
-                if (item.AllDayEvent)
+                // A recurring all-day item is judged by its recurrence end date, any other by its
+                // start.
+                if (item.AllDayEvent && item.IsRecurring)
                 {
                     // use the recurrenence pattern to determine 
                     // this.

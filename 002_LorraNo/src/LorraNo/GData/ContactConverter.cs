@@ -37,6 +37,7 @@ namespace LorraNo.GData
             }
             EMail pemail = new EMail(item.Email1Address);
             pemail.Primary = true;
+            pemail.Rel = isWorkMail(item.Email1Address) ? ContactsRelationships.IsWork : ContactsRelationships.IsHome;
 
             entry.Emails.Add(pemail);
             primaryExists = true;
@@ -44,6 +45,7 @@ namespace LorraNo.GData
             if (item.Email2Address != null && Utils.isValidEmail(item.Email2Address))
             {
                 EMail sEmail = new EMail(item.Email2Address);
+                sEmail.Rel = isWorkMail(item.Email2Address) ? ContactsRelationships.IsWork : ContactsRelationships.IsHome;
                 // This is always false here, since Email1 was already added as primary.
                 sEmail.Primary = !primaryExists;
                 entry.Emails.Add(sEmail);
@@ -53,6 +55,7 @@ namespace LorraNo.GData
             if (item.Email3Address != null && Utils.isValidEmail(item.Email3Address))
             {
                 EMail tEmail = new EMail(item.Email3Address);
+                tEmail.Rel = isWorkMail(item.Email3Address) ? ContactsRelationships.IsWork : ContactsRelationships.IsHome;
                 tEmail.Primary = !primaryExists;
                 entry.Emails.Add(tEmail);
             }

@@ -49,8 +49,8 @@ namespace LorraNo.GData
             TZID_MAP.Add(-11, "Pacific/Pago_Pago");
             TZID_MAP.Add(0, "Europe/London");
             TZID_MAP.Add(1, "Europe/Rome");
-            TZID_MAP.Add(2, "Europe/Istanbul");
-            TZID_MAP.Add(3, "Asia/Jerusalem");
+            TZID_MAP.Add(2, "Europe/Athens");
+            TZID_MAP.Add(3, "Europe/Moscow");
             TZID_MAP.Add(8, "Asia/Hong_Kong");
             TZID_MAP.Add(9, "Asia/Tokyo");
             TZID_MAP.Add(10, "Australia/Sydney");
@@ -274,11 +274,12 @@ namespace LorraNo.GData
 
             oReminder.Minutes = item.ReminderMinutesBeforeStart;
 
-            // Exactly one reminder is kept, always using the sms method, and any earlier reminders
-            // on the entry are replaced.
+            // Any earlier reminders on the entry are replaced by at most one, always using the sms
+            // method, and only when the item's reminder is on.
             oReminder.Method = Reminder.ReminderMethod.sms;
             entry.Reminders.Clear();
-            entry.Reminders.Add(oReminder);
+            if (item.ReminderSet)
+                entry.Reminders.Add(oReminder);
 
         }
 

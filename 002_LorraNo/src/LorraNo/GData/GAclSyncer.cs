@@ -66,7 +66,9 @@ namespace LorraNo.GData
 
         public bool processAclEntrty(AclEntry acl)
         {
-            gacls.Add(acl.Scope.Value, acl);
+            // A public or domain entry names no address, so there is no contact to match.
+            if (acl.Scope.Value != null)
+                gacls.Add(acl.Scope.Value, acl);
             return !stop();
         }
 

@@ -322,12 +322,15 @@ namespace LorraNo.GData
         public List<When> getFreeBusy(String user, DateTime starDate, DateTime endDate)
         {
 
-            String url = BUSY_FEED + user + "?start-min=" + starDate.ToString(DATETIME_FORMAT)
-                                                    + "&start-max=" + endDate.ToString(DATETIME_FORMAT);
+            String url = BUSY_FEED + user + "?start-min=" + starDate.ToString(DATETIME_FORMAT, CultureInfo.InvariantCulture)
+                                                    + "&start-max=" + endDate.ToString(DATETIME_FORMAT, CultureInfo.InvariantCulture);
 
             Uri uri = new Uri(url);
-            System.IO.Stream stream = service.Query(uri);
-            XDocument doc = XDocument.Load(stream);
+            XDocument doc;
+            using (System.IO.Stream stream = service.Query(uri))
+            {
+                doc = XDocument.Load(stream);
+            }
             XElement root = doc.Root;
             String rootName = root.Name.LocalName;
 

@@ -33,7 +33,7 @@ namespace LorraNo.GData
             return cr;
         }
 
-        public void getAllGroups(GContactGroupListener l)
+        public bool getAllGroups(GContactGroupListener l)
         {
             try
             {
@@ -41,14 +41,17 @@ namespace LorraNo.GData
 
                 foreach (Group g in groupFeed.Entries)
                 {
-                    // A false return from the listener stops the enumeration. Errors are
-                    // swallowed, so callers cannot tell a failure from an empty list.
+                    // A false return from the listener stops the enumeration. Errors are logged
+                    // and give false, so callers can tell a failure from an empty list.
                     if (!l.processGroup(g)) break;
                 }
+                return true;
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                Log.error("getAllGroups:" + e.Message);
             }
+            return false;
         }
 
         public bool getAllContact(GContactListener l, DateTime modifiedSince)

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Microsoft.Office.Interop.Outlook;
+using Exception = System.Exception;
 using Google.GData.Calendar;
 using Google.GData.Extensions;
 using LorraNo.Helpers;

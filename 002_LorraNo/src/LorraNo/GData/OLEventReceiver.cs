@@ -1,5 +1,6 @@
 using System;
 using Microsoft.Office.Interop.Outlook;
+using Exception = System.Exception;
 using LorraNo.Common;
 using LorraNo.Helpers;
 

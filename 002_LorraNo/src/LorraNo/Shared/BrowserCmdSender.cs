@@ -28,7 +28,7 @@ namespace LorraNo.Shared
         
         public bool invokeCall(String functionName, String[] args)
         {
-            String ret = invokeCall2(functionName, args).ToString();
+            String ret = Convert.ToString(invokeCall2(functionName, args));
             // Only an exact "OK" counts as success.
             return "OK".Equals(ret);
         }
@@ -61,7 +61,7 @@ namespace LorraNo.Shared
 
         public String invokeCallString(String functionName, String[] args)
         {
-            return invokeCall2(functionName, args).ToString();
+            return Convert.ToString(invokeCall2(functionName, args));
         }
 
     }

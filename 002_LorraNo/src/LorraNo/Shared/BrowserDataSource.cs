@@ -443,7 +443,7 @@ namespace LorraNo.Shared
         public String getSelectedMailInfo()
         {
             MailInfo reminder = mailInfoFromSelectedMailItem();
-            if (reminder == null)
+            if (reminder == null || reminder.sender == null)
             {
                 reminder = new MailInfo("None", "None", 0);
                 LorraNo.Catalog.Contact selfContact = new LorraNo.Catalog.Contact("none@none.com", "None", "None");

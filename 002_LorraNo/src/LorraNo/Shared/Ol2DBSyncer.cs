@@ -5,6 +5,7 @@ using Microsoft.Office.Interop.Outlook;
 using LorraNo.Catalog;
 using LorraNo.Helpers;
 using LorraNo.Common;
+using Exception = System.Exception;
 
 namespace LorraNo.Shared
 {
@@ -204,6 +205,7 @@ namespace LorraNo.Shared
             catch (Exception e)
             {
                 Log.error("syncAllContacts:" + e.Message);
+                throw;
             }            
         }                     
 
