@@ -155,7 +155,7 @@ namespace OutlookStandIn
 
         public PropertyAccessor PropertyAccessor
         {
-            get { return new Props("http://schemas.microsoft.com/mapi/proptag/0x00410102", Encoding.UTF8.GetBytes(SenderEmailAddress ?? "")); }
+            get { return new Props("http://schemas.microsoft.com/mapi/proptag/0x0C190102", Encoding.UTF8.GetBytes(SenderEmailAddress ?? "")); }
         }
 
         internal override DateTime? date()

@@ -158,7 +158,7 @@ namespace LorraNo.Catalog
 		    if ( m_fname.Length==0 && m_lname.Length == 0 )
             {
                 String[] arr = m_email.Split('@');
-                return arr[arr.Length - 1];
+                return arr[0];
             }
 		    return m_fname+ " " +m_lname;
 	    }

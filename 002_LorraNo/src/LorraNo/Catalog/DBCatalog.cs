@@ -177,8 +177,8 @@ namespace LorraNo.Catalog
             {
                 Log.error("objectExists:" + e.StackTrace);
                 Log.info("objectExists:" + s);
+                throw;
             }
-            return false;
         }
 
         /// <summary>

@@ -205,8 +205,8 @@ namespace LorraNo.Catalog
         }
 
         /// <summary>
-        /// Any failure, including a unique-constraint clash on an existing olId or gid, is
-        /// swallowed, so callers cannot tell whether the pair was stored.
+        /// Any failure, including a unique-constraint clash on an existing olId or gid, is logged
+        /// and not passed on.
         /// </summary>
         public static void addIdPair(String olId, String gid, String olmd5, String gmd5)
         {
@@ -218,8 +218,9 @@ namespace LorraNo.Catalog
                     catalog.add(idPair);
                 }
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                LorraNo.Helpers.Log.error("addIdPair:" + e.Message);
             }
         }
 

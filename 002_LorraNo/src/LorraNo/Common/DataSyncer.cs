@@ -54,6 +54,7 @@ namespace LorraNo.Common
             catch (Exception e)
             {
               Log.error("DataSyncer.doSync():" + e.Message);
+              ret = false;
             }           
             return ret;            
         }

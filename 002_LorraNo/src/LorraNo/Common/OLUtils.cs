@@ -21,7 +21,7 @@ namespace LorraNo.Common
         {
             try
             {
-                string PR_SENDER_EMAIL_ADDRESS = "http://schemas.microsoft.com/mapi/proptag/0x00410102";
+                string PR_SENDER_EMAIL_ADDRESS = "http://schemas.microsoft.com/mapi/proptag/0x0C190102";
                 if (mail.SenderEmailType == "EX")
                 {
                     // For Exchange senders SenderEmailAddress holds an X.500 DN, so the binary
@@ -60,7 +60,7 @@ namespace LorraNo.Common
         {
             try
             {
-                string PR_SENDER_EMAIL_ADDRESS = "http://schemas.microsoft.com/mapi/proptag/0x00410102";
+                string PR_SENDER_EMAIL_ADDRESS = "http://schemas.microsoft.com/mapi/proptag/0x0C190102";
                 if (mail.SenderEmailType == "EX")
                 {
                     string x500Address = mail.PropertyAccessor.BinaryToString(mail.PropertyAccessor.GetProperty(PR_SENDER_EMAIL_ADDRESS));
@@ -94,7 +94,7 @@ namespace LorraNo.Common
         {
             try
             {
-                string PR_SENDER_EMAIL_ADDRESS = "http://schemas.microsoft.com/mapi/proptag/0x00410102";
+                string PR_SENDER_EMAIL_ADDRESS = "http://schemas.microsoft.com/mapi/proptag/0x0C190102";
                 Microsoft.Office.Interop.Outlook.PropertyAccessor pa = mail.PropertyAccessor;
                 string x500Address = pa.BinaryToString(pa.GetProperty(PR_SENDER_EMAIL_ADDRESS));
                 AddressEntry senderentry = mail.Application.Session.GetAddressEntryFromID(x500Address);

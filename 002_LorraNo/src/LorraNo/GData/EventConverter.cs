@@ -621,8 +621,8 @@ namespace LorraNo.GData
             if (entry.Recurrence != null)
             {
                 RecurrencePattern olPattern = item.GetRecurrencePattern();
-                // Failures while converting the rule are logged and swallowed. The item keeps
-                // whatever part of the pattern was already written.
+                // Failures while converting the rule are logged and passed on, so the caller saves
+                // no half-written pattern.
                 try
                 {
                     GRecurrence2OlRecurrence(entry, olPattern, isUpdate);
@@ -631,6 +631,7 @@ namespace LorraNo.GData
                 {
                     Log.error(e.Message);
                     Log.error(e.StackTrace);
+                    throw;
                 }
             }
 
@@ -913,14 +914,13 @@ namespace LorraNo.GData
 
         private static void appendTimeComponents(DateTime dt, StringBuilder buffer)
         {
-            // The fields are appended without separators or zero padding, so different dates can
-            // give the same text. For example, 2010-1-11 and 2010-11-1 both produce "2010111".
-            // Seconds are not included.
+            // The fields are zero padded, so different dates never give the same text. Seconds are
+            // not included.
             buffer.Append(dt.Year);
-            buffer.Append(dt.Month);
-            buffer.Append(dt.Day);
-            buffer.Append(dt.Hour);
-            buffer.Append(dt.Minute);
+            buffer.Append(dt.Month.ToString("00"));
+            buffer.Append(dt.Day.ToString("00"));
+            buffer.Append(dt.Hour.ToString("00"));
+            buffer.Append(dt.Minute.ToString("00"));
         }
 
         public static void addItemTimeComponent(AppointmentItem item, StringBuilder buffer)

@@ -47,7 +47,7 @@ namespace LorraNo.GData
                 clearContainers();
                 return true;
             }
-            catch (Exception) { }
+            catch (Exception e) { Log.error("GAclSyncer.doSync:" + e.Message); }
 
             clearContainers();
             return false;

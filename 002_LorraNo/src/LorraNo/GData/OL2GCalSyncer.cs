@@ -60,9 +60,9 @@ namespace LorraNo.GData
                 clearContainers();
                 return true;
             }
-            catch (Exception)
+            catch (Exception e)
             {
-                
+                Log.error("OL2GCalSyncer.sync:" + e.Message);
             }
             clearContainers();
             return false;

@@ -576,7 +576,7 @@ namespace LorraNo.Shared
             }
             catch (Exception e)
             {
-                String message = e.Message;
+                Log.error("addMailToCalendar:" + e.Message);
             }
             return "";
         }
@@ -646,9 +646,11 @@ namespace LorraNo.Shared
                 if (oldReminder != null)
                 {
                     oldReminder.time = mr.time;
+                    // A deleted appointment is made again; its new id is stored.
+                    String apptId = addMailToCalendar(oldReminder);
+                    if (apptId.Length > 0) oldReminder.apptId = apptId;
                     catalog.update(oldReminder);
                     insertId = oldReminder.id;
-                    addMailToCalendar(oldReminder);
                 }
                 else
                 {

@@ -564,14 +564,21 @@ namespace LorraNo.Shared
         {
             ItemWrapper wrapper = ItemWrapper.createWrapper(item);
             // Items that need no wrapper are skipped without ending the folder.
-            if (wrapper == null) return !StateControl.instance.stop; // irrelavent archiving
+            if (wrapper == null)
+            {
+                System.Runtime.InteropServices.Marshal.ReleaseComObject(item);
+                return !StateControl.instance.stop; // irrelavent archiving
+            }
 
             string subject = wrapper.getSubject();
             // Sharing-invitation mails and items with no subject are not archived.
             if (subject == null || 
                 subject.EndsWith("is sharing availability with you via LorraNo") ||
                 subject.Equals("Request to share calendar availability via LorraNo"))
+            {
+                System.Runtime.InteropServices.Marshal.ReleaseComObject(item);
                 return !StateControl.instance.stop;
+            }
 
             builder.createContentIndexFile(wrapper);
             // The COM reference is released at once so Outlook does not accumulate open items

@@ -30,8 +30,8 @@ namespace LorraNo.Shared
             lock (this)
             {
                 wr.WriteLine(path);
-                // The count is checked after the write, so each rolled file holds 51 paths.
-                if (++count > 50)
+                // The count is checked after the write, so each rolled file holds 50 paths.
+                if (++count >= 50)
                 {
                     close();
                     open();

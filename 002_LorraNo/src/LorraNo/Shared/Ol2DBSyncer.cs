@@ -74,10 +74,9 @@ namespace LorraNo.Shared
 
         private long getLastAddressBookSyncTime()
         {
-            // The stored value is read only when a time is already held in memory. While
-            // lastAddrSyncTime is 0 it is never loaded, so the first pass after start is a full
-            // scan.
-            if (lastAddrSyncTime > 0)
+            // The stored value is read while no time is held in memory, so the first pass after
+            // start goes on from the last run's sync time.
+            if (lastAddrSyncTime == 0)
             {
                 using (DBCatalog cal = CatalogFactory.catalog())
                 {

@@ -76,8 +76,8 @@ namespace LorraNo.Shared
             }
 
             var md5come = OLUtils.calculateMD5Hash(buffer.ToString());
-            // An empty list never counts as a change, so removing every attendee is not reported.
-            if (count == 0 || md5come.Equals(lastAttendeesMd5))
+            // Removing every attendee is a change too; the empty list hashes as the initial value.
+            if (md5come.Equals(lastAttendeesMd5))
             {
                 return false;
             }
