@@ -161,8 +161,11 @@ namespace LorraNo.Tests
             done.Start();
             string value = "" + DateTime.Now.Ticks;
             using (DBCatalog catalog = CatalogFactory.catalog())
+            using (var c = catalog.db.CreateCommand())
             {
-                catalog.execSimple("insert or replace into properties (key,value) values('commit_test', '" + value + "')");
+                c.CommandText = "insert or replace into properties (key,value) values('commit_test', @value)";
+                c.Parameters.AddWithValue("@value", value);
+                c.ExecuteNonQuery();
             }
             done.Join();
             using (var c = reader.CreateCommand())
