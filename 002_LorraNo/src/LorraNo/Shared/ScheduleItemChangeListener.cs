@@ -63,7 +63,6 @@ namespace LorraNo.Shared
         /// </summary>
         private bool attendeesChanged()
         {
-            int count = 0;
             var buffer = new System.Text.StringBuilder(200);
             foreach (Recipient recipient in item.Recipients)
             {
@@ -71,7 +70,6 @@ namespace LorraNo.Shared
                 if (email != null)
                 {
                     buffer.Append(email);
-                    count++;
                 }
             }
 
