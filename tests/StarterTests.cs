@@ -149,7 +149,7 @@ namespace LorraNo.Tests
                 Assert.Equal(200, dinfo.buildNumber);
                 Assert.Equal(4, dinfo.size);
 
-                MethodInfo download = typeof(Updater).GetMethod("downloadMis", BindingFlags.NonPublic | BindingFlags.Instance);
+                MethodInfo download = typeof(Updater).GetMethod("downloadMsi", BindingFlags.NonPublic | BindingFlags.Instance);
                 string path = (string)download.Invoke(updater, new object[] { dinfo });
                 Assert.Equal(msi, File.ReadAllBytes(path));
                 dinfo.md5 = "00" + md5.Substring(2);

@@ -162,7 +162,7 @@ namespace LorraNo.Starter
             }
             if (dlg.InvokeRequired)
             {
-                dlg.Invoke(new SetInvisileCallback(() => dlg.Visible = false));
+                dlg.Invoke(new SetInvisibleCallback(() => dlg.Visible = false));
             }
             else
             {
@@ -170,7 +170,7 @@ namespace LorraNo.Starter
             }
         }
 
-        private delegate void SetInvisileCallback();
+        private delegate void SetInvisibleCallback();
     }
 
     public class Downloader

@@ -42,11 +42,10 @@ namespace LorraNo.Starter
             }
             if (!promptUser()) return;
 
-            String mis = downloadMis(dinfo);
-            if (mis.Length == 0) return;
+            String msi = downloadMsi(dinfo);
+            if (msi.Length == 0) return;
 
-            bool succ = updateMsi(mis);
-            if (succ)
+            if (updateMsi(msi))
             {
                 writeUpdateTimeStamp();
             }
@@ -109,7 +108,7 @@ namespace LorraNo.Starter
             return false;
         }
 
-        private String downloadMis(DownloadInfo dinfo)
+        private String downloadMsi(DownloadInfo dinfo)
         {
             String tmp = Settings.getInboxDataDir() + "LorraNoSetup.msi";
             FileInfo tmpFi = new FileInfo(tmp);
@@ -127,7 +126,7 @@ namespace LorraNo.Starter
                     FileInfo fi = new FileInfo(tmpFile);
                     if (!matchesMd5(tmpFile, dinfo.md5))
                     {
-                        Log.error("downloadMis: md5 mismatch for " + dinfo.downloadUrl);
+                        Log.error("downloadMsi: md5 mismatch for " + dinfo.downloadUrl);
                         fi.Delete();
                         return "";
                     }
@@ -191,7 +190,7 @@ namespace LorraNo.Starter
             }
             catch (System.Exception ex)
             {
-                Log.error("readDonwloadInfo:" + ex.Message);
+                Log.error("readDownloadInfo:" + ex.Message);
             }
 
             return null;
