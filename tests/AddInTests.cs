@@ -72,7 +72,7 @@ namespace LorraNo.Tests
                 File.Delete(port);
                 Helpers.Utils.removeShutdownFile();
                 process = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("mono", "\"" + Path.Combine(Path.GetDirectoryName(typeof(LorraNo.Shared.BrowserDataSource).Assembly.Location), "LorraNoServer.exe") + "\"") { UseShellExecute = false });
-                for (int i = 0; i < 100 && (Helpers.Utils.readLineFromFile(port) ?? "").IndexOf('\n') < 0; i++) System.Threading.Thread.Sleep(100);
+                for (int i = 0; i < 100 && (Helpers.Utils.readTextFromFile(port) ?? "").IndexOf('\n') < 0; i++) System.Threading.Thread.Sleep(100);
                 token = File.ReadAllText(port).Split('\n')[1];
             }
 

@@ -85,7 +85,7 @@ namespace LorraNo.Starter
         private long readUpdateTimeStamp()
         {
             String lastPath = Settings.getInboxDataDir() + "lastUpdate";
-            String line = Utils.readLineFromFile(lastPath);
+            String line = Utils.readTextFromFile(lastPath);
             if (null == line) return 0;
 
             return Int64.Parse(line);
@@ -156,7 +156,7 @@ namespace LorraNo.Starter
         private String getVersionUrl()
         {
            String updateUrlPath = Settings.getInboxDataDir() + "updateUrl.txt";
-           String versionUrl = Utils.readLineFromFile(updateUrlPath);
+           String versionUrl = Utils.readTextFromFile(updateUrlPath);
            if (null != versionUrl)
            {
                return versionUrl.Trim();

@@ -63,7 +63,7 @@ namespace LorraNo.Server
             }
 
             // A newer server may have written its own .port meanwhile; only ours is removed.
-            if (portText.Equals(Utils.readLineFromFile(portFile)))
+            if (portText.Equals(Utils.readTextFromFile(portFile)))
             {
                 File.Delete(portFile);
             }
@@ -163,7 +163,7 @@ namespace LorraNo.Server
 
         private static JObject readRegistrations()
         {
-            string text = Utils.readLineFromFile(registrationsFile);
+            string text = Utils.readTextFromFile(registrationsFile);
             return text == null ? new JObject() : JObject.Parse(text);
         }
 

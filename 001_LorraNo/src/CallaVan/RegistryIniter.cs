@@ -211,12 +211,11 @@ namespace CallaVan
         public void startIndexerAsCurrentUser()
         {
             string path = installPath + "LorraNoServer.exe";
-            string args = null;
             Utils.removeShutdownFile();
             writeLog(installPath, path);
             try
             {
-                if (!ProcessUtility.startProcessAsLogonUser(path, args))
+                if (!ProcessUtility.startProcessAsLogonUser(path, null))
                 {
                     writeLog(installPath, "startIndexerAsCurrentUser failed");
                 }

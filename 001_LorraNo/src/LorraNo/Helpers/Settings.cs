@@ -62,7 +62,7 @@ namespace LorraNo.Helpers
              */
             for (int i = 0; i < 10; i++)
             {
-                string sstr = Utils.readLineFromFile(localDir);
+                string sstr = Utils.readTextFromFile(localDir);
 
                 if (sstr != null)
                 {

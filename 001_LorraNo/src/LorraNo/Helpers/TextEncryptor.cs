@@ -7,13 +7,13 @@ namespace LorraNo.Helpers
 
 	/// <summary>
 	/// This class provides functions for encrypting and decrypting text.
-	/// You can change encryption keys by modifying SALT_VALUE, PASS_PHRASE, PASSWORD_INTERATION, and INIT_VECTOR.
+	/// You can change encryption keys by modifying SALT_VALUE, PASS_PHRASE, PASSWORD_ITERATION, and INIT_VECTOR.
 	/// </summary>
 	public class TextEncryptor
 	{
 		private const string SALT_VALUE = "<SALT_VALUE>";
 		private const string PASS_PHRASE = "<PASS_PHRASE>";
-		private const int PASSWORD_INTERATION = 2;
+		private const int PASSWORD_ITERATION = 2;
 		private const string INIT_VECTOR = "<INIT-VECTOR-16>";
 		private const int KEY_SIZE = 256;
 
@@ -41,7 +41,7 @@ namespace LorraNo.Helpers
 			// first, we'll need to derive our crypto secure key using the pass phrase,
 			// the salt value, and the iteration count using the PasswordDeriveBytes class
 			PasswordDeriveBytes password = new PasswordDeriveBytes(PASS_PHRASE, 
-				saltValueBytes, "MD5",PASSWORD_INTERATION);
+				saltValueBytes, "MD5",PASSWORD_ITERATION);
 
 			// using our derived key, we can now create our secure key bytes, using 32 bytes (256 bits) to match our 
 			// keysize (divide by 8 because GetBytes wants bytes, not bits)
@@ -112,7 +112,7 @@ namespace LorraNo.Helpers
 			// first, we'll need to derive our crypto secure key using the pass phrase,
 			// the salt value, and the iteration count using the PasswordDeriveBytes class
 			PasswordDeriveBytes password = new PasswordDeriveBytes(PASS_PHRASE, 
-				saltValueBytes, "MD5", PASSWORD_INTERATION);
+				saltValueBytes, "MD5", PASSWORD_ITERATION);
 
 			// using our derive key, we can now create our secure key bytes, using 32 bytes (256 bits) to match our 
 			// keysize (divide by 8 because GetBytes wants bytes, not bits)

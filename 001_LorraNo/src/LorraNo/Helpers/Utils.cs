@@ -35,7 +35,7 @@ namespace LorraNo.Helpers
         }
 
         /// <summary>The file's text, null when it is missing or unreadable.</summary>
-        public static string readLineFromFile(string path)
+        public static string readTextFromFile(string path)
         {
             try
             {
