@@ -75,7 +75,7 @@ namespace LorraNo.Tests
             string lists = string.Join("", Directory.GetFiles(Helpers.Utils.userDataPath() + "/toindex", "*.mlst").Select(File.ReadAllText));
             Assert.All(texts, t => Assert.Contains(Path.GetFileName(t), lists));
             Assert.NotEqual(0, Property.getLongProperty("last_mail_content_sync_time"));
-            Assert.True(StateControl.instance.initailArchiveCompleted);
+            Assert.True(StateControl.instance.initialArchiveCompleted);
 
             DateTime[] written = texts.Select(File.GetLastWriteTimeUtc).ToArray();
             pass(app);

@@ -111,7 +111,7 @@ namespace LorraNo.Common
             }
         }
 
-        public Contact getCurrentUser2()
+        public Contact getSessionUser()
         {
             if (m_session.CurrentUser != null)
             {
@@ -142,8 +142,7 @@ namespace LorraNo.Common
             {
                 try
                 {
-                    Contact result = new Contact(account.SmtpAddress, account.UserName);
-                    return result;
+                    return new Contact(account.SmtpAddress, account.UserName);
                 }
                 catch (Exception)
                 {

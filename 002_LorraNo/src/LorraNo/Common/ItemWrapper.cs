@@ -193,10 +193,10 @@ namespace LorraNo.Common
         /// with no resolvable address are dropped, and a failing recipient is logged and skipped
         /// rather than aborting the list.
         /// </summary>
-        public static String formatRecipient(Microsoft.Office.Interop.Outlook.Recipients receipients, HashSet<String> ccSet)
+        public static String formatRecipient(Microsoft.Office.Interop.Outlook.Recipients recipients, HashSet<String> ccSet)
         {
             StringBuilder sb = new StringBuilder(100);
-            foreach (Microsoft.Office.Interop.Outlook.Recipient recipient in receipients)
+            foreach (Microsoft.Office.Interop.Outlook.Recipient recipient in recipients)
             {
                 try
                 {
@@ -229,10 +229,10 @@ namespace LorraNo.Common
         /// <summary>
         /// The inverse of formatRecipient: only recipients whose name is in ccSet are written.
         /// </summary>
-        public static String formatCCs(Microsoft.Office.Interop.Outlook.Recipients receipients, HashSet<String> ccSet)
+        public static String formatCCs(Microsoft.Office.Interop.Outlook.Recipients recipients, HashSet<String> ccSet)
         {
             StringBuilder sb = new StringBuilder(100);
-            foreach (Microsoft.Office.Interop.Outlook.Recipient recipient in receipients)
+            foreach (Microsoft.Office.Interop.Outlook.Recipient recipient in recipients)
             {
                 try
                 {

@@ -20,7 +20,7 @@ namespace LorraNo.Common
         /// The sender is stored with the entry's reminder time, if one exists in the catalog.
         /// </summary>
         private static Catalog.MailInfo createMailInfo(String subject, String entryId, long timeStamp,
-                                                Catalog.Contact sender, Recipients receipients)
+                                                Catalog.Contact sender, Recipients recipients)
         {
                       
             Catalog.MailInfo info = new Catalog.MailInfo(subject, entryId, timeStamp);
@@ -34,7 +34,7 @@ namespace LorraNo.Common
                 isCurrent = true;
             }
 
-            foreach (Recipient r in receipients)
+            foreach (Recipient r in recipients)
             {
                 try
                 {

@@ -1,5 +1,5 @@
 using System;
-using OutLook = Microsoft.Office.Interop.Outlook;
+using Outlook = Microsoft.Office.Interop.Outlook;
 
 using LorraNo.Catalog;
 using LorraNo.Helpers;
@@ -11,20 +11,20 @@ namespace LorraNo.Common
     /// </summary>
     public class OLAddressEnumerator
     {
-        OutLook.NameSpace m_session;
+        Outlook.NameSpace m_session;
 
-        public OLAddressEnumerator(OutLook.NameSpace session)
+        public OLAddressEnumerator(Outlook.NameSpace session)
         {
             m_session = session;
         }
 
-        private void listContactInList(OutLook.AddressList list, AddressListener l)
+        private void listContactInList(Outlook.AddressList list, AddressListener l)
         {
             // Retrieve the collection of address entries in the list.
-            OutLook.AddressEntries entries = list.AddressEntries;
+            Outlook.AddressEntries entries = list.AddressEntries;
 
             // Enumerate the collection and pass each address to the listener.
-            foreach (OutLook.AddressEntry entry in entries)
+            foreach (Outlook.AddressEntry entry in entries)
             {
                 // The listener returning false stops the whole enumeration.
                 if (!processEntry(entry, l))
@@ -40,12 +40,12 @@ namespace LorraNo.Common
         /// <param name="l"></param>
         public void listContact(AddressListener l)
         {
-            OutLook.AddressList list = m_session.GetGlobalAddressList();
+            Outlook.AddressList list = m_session.GetGlobalAddressList();
 
             listContactInList(list, l);
         }
 
-        private bool processEntry(OutLook.AddressEntry entry, AddressListener l)
+        private bool processEntry(Outlook.AddressEntry entry, AddressListener l)
         {
             String email = OLUtils.getEmailFromAddressEntry(entry);
             // Entries with no address or an invalid one are skipped, and skipping never stops

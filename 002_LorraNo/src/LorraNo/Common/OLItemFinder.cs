@@ -34,12 +34,12 @@ namespace LorraNo.Common
         }
     }
 
-    public class OLADSLFinder
+    public class OLDASLFinder
     {
         private String m_query;
         private Folder m_folder;
 
-        public OLADSLFinder(String query, Folder folder)
+        public OLDASLFinder(String query, Folder folder)
         {
             m_query = query;
             m_folder = folder;

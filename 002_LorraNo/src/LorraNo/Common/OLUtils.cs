@@ -21,13 +21,13 @@ namespace LorraNo.Common
         {
             try
             {
-                string PR_SENDER_EMAIL_ADDRESS = "http://schemas.microsoft.com/mapi/proptag/0x0C190102";
+                string PR_SENDER_ENTRYID = "http://schemas.microsoft.com/mapi/proptag/0x0C190102";
                 if (mail.SenderEmailType == "EX")
                 {
                     // For Exchange senders SenderEmailAddress holds an X.500 DN, so the binary
                     // sender entry ID is read and turned into a string for GetAddressEntryFromID.
-                    string x500Address = mail.PropertyAccessor.BinaryToString(mail.PropertyAccessor.GetProperty(PR_SENDER_EMAIL_ADDRESS));
-                    AddressEntry senderentry = mail.Application.Session.GetAddressEntryFromID(x500Address);
+                    string senderEntryId = mail.PropertyAccessor.BinaryToString(mail.PropertyAccessor.GetProperty(PR_SENDER_ENTRYID));
+                    AddressEntry senderentry = mail.Application.Session.GetAddressEntryFromID(senderEntryId);
                     if (senderentry != null)
                     {
                         String email = getEmailFromAddressEntry(senderentry);
@@ -60,11 +60,11 @@ namespace LorraNo.Common
         {
             try
             {
-                string PR_SENDER_EMAIL_ADDRESS = "http://schemas.microsoft.com/mapi/proptag/0x0C190102";
+                string PR_SENDER_ENTRYID = "http://schemas.microsoft.com/mapi/proptag/0x0C190102";
                 if (mail.SenderEmailType == "EX")
                 {
-                    string x500Address = mail.PropertyAccessor.BinaryToString(mail.PropertyAccessor.GetProperty(PR_SENDER_EMAIL_ADDRESS));
-                    AddressEntry senderentry = mail.Application.Session.GetAddressEntryFromID(x500Address);
+                    string senderEntryId = mail.PropertyAccessor.BinaryToString(mail.PropertyAccessor.GetProperty(PR_SENDER_ENTRYID));
+                    AddressEntry senderentry = mail.Application.Session.GetAddressEntryFromID(senderEntryId);
                     if (senderentry != null )
                     {
                         String email = getEmailFromAddressEntry(senderentry);
@@ -94,11 +94,10 @@ namespace LorraNo.Common
         {
             try
             {
-                string PR_SENDER_EMAIL_ADDRESS = "http://schemas.microsoft.com/mapi/proptag/0x0C190102";
+                string PR_SENDER_ENTRYID = "http://schemas.microsoft.com/mapi/proptag/0x0C190102";
                 Microsoft.Office.Interop.Outlook.PropertyAccessor pa = mail.PropertyAccessor;
-                string x500Address = pa.BinaryToString(pa.GetProperty(PR_SENDER_EMAIL_ADDRESS));
-                AddressEntry senderentry = mail.Application.Session.GetAddressEntryFromID(x500Address);
-                return senderentry;
+                string senderEntryId = pa.BinaryToString(pa.GetProperty(PR_SENDER_ENTRYID));
+                return mail.Application.Session.GetAddressEntryFromID(senderEntryId);
             }
             catch { }
             return null;
@@ -114,7 +113,7 @@ namespace LorraNo.Common
             {
                 return address.Address;
             }
-            string PR_EMAIL_ADDRESS = "http://schemas.microsoft.com/mapi/proptag/0x39FE001E";
+            string PR_SMTP_ADDRESS = "http://schemas.microsoft.com/mapi/proptag/0x39FE001E";
             if ((address.AddressEntryUserType == OlAddressEntryUserType.olExchangeUserAddressEntry )||
                 (address.AddressEntryUserType == OlAddressEntryUserType.olExchangeRemoteUserAddressEntry))
             {
@@ -133,7 +132,7 @@ namespace LorraNo.Common
                     }
                 }
             }
-            return address.PropertyAccessor.GetProperty(PR_EMAIL_ADDRESS) as string;
+            return address.PropertyAccessor.GetProperty(PR_SMTP_ADDRESS) as string;
         }
 
 
@@ -160,7 +159,7 @@ namespace LorraNo.Common
         /// <summary>
         /// Returns false when the check throws, so an unreadable item counts as not expired.
         /// </summary>
-        public static bool appointmenExpired(AppointmentItem item)
+        public static bool appointmentExpired(AppointmentItem item)
         {
             DateTime now = DateTime.Now;
             try
@@ -178,7 +177,7 @@ namespace LorraNo.Common
             }
             catch (System.Exception exc)
             {
-                Helpers.Log.error("appointmenExpired:" + exc.Message);
+                Helpers.Log.error("appointmentExpired:" + exc.Message);
             }
             return false;
         }
@@ -207,7 +206,7 @@ namespace LorraNo.Common
 /// Record layout, one field per line: subject, isMeeting, all-day flag, start, end, then one
 /// contact line per attendee other than the current user.
 /// </summary>
-public static String appintmentItemToString(AppointmentItem item)
+public static String appointmentItemToString(AppointmentItem item)
 {
     try
     { 
@@ -271,14 +270,13 @@ public static String appintmentItemToString(AppointmentItem item)
                 }
                 catch (System.Exception exc)
                 {
-                    Helpers.Log.error("appintmentItemToString:" + exc.Message + " " + item.Subject);
+                    Helpers.Log.error("appointmentItemToString:" + exc.Message + " " + item.Subject);
                 }
             }
             return sb.ToString();
     }
-    catch (System.Exception e)
+    catch (System.Exception)
     {
-        String msg = e.Message;
     }
     // Any failure outside the recipient loop gives "" for the whole record.
     return "";

@@ -11,10 +11,9 @@ namespace LorraNo.Common
         /// </summary>
         public static string findMailInRange(DateTime startTime, DateTime endTime)
         {
-            String executable = "@SQL=(\"urn:schemas:httpmail:date\" <= '"
+            return "@SQL=(\"urn:schemas:httpmail:date\" <= '"
                 + (DateTime.Now - new TimeSpan(7, 0, 0, 0)).ToString("g")
                 + "')";
-            return executable;
         }
 
         /// <summary>
@@ -23,10 +22,9 @@ namespace LorraNo.Common
         /// </summary>
         public static string findMailInLastNHours(int n)
         {
-            String executable = "@SQL=(\"urn:schemas:httpmail:date\" >= '"
+            return "@SQL=(\"urn:schemas:httpmail:date\" >= '"
                 + (DateTime.Now - new TimeSpan(0, n, 0, 0)).ToString("g")
                 + "')";
-            return executable;
         }
 
         /// <summary>
@@ -34,10 +32,9 @@ namespace LorraNo.Common
         /// </summary>
         public static string findMailOlderThanNHours(int n)
         {
-            String executable = "@SQL=(\"urn:schemas:httpmail:date\" < '"
+            return "@SQL=(\"urn:schemas:httpmail:date\" < '"
                 + (DateTime.Now - new TimeSpan(0, n, 0, 0)).ToString("g")
                 + "')";
-            return executable;
         }
 
         /// <summary>
@@ -45,10 +42,9 @@ namespace LorraNo.Common
         /// </summary>
         public static string findModifiedAddressInLastNHours(int n)
         {
-            String executable = "@SQL=(\"urn:schemas:httpmail:date\" >= '"
+            return "@SQL=(\"urn:schemas:httpmail:date\" >= '"
                 + (DateTime.Now - new TimeSpan(0, n, 0, 0)).ToString("g")
                 + "')";
-            return executable;
         }
 
         /// <summary>
@@ -56,16 +52,14 @@ namespace LorraNo.Common
         /// </summary>
         public static string findEventAfterToday()
         {
-            String executable = "@SQL=(\"urn:schemas:calendar:dtend\" >= '"
+            return "@SQL=(\"urn:schemas:calendar:dtend\" >= '"
                 + DateTime.Now.Date.ToString("g")
                 + "')";
-            return executable;
         }
 
         public static string findTaskAfterToday()
         {
-            String executable = "%next7days\\(\"http://schemas.microsoft.com/mapi/id/{00062003-0000-0000-C000-000000000046}/81050040\"\\)%";
-            return executable;
+            return "%next7days\\(\"http://schemas.microsoft.com/mapi/id/{00062003-0000-0000-C000-000000000046}/81050040\"\\)%";
         }
     }
 }

@@ -14,6 +14,6 @@ namespace LorraNo.Common
         public volatile bool syncBusyFree;
         public volatile bool syncAcls;
         public volatile bool mapGmail;
-        public volatile bool initailArchiveCompleted;
+        public volatile bool initialArchiveCompleted;
     }
 }

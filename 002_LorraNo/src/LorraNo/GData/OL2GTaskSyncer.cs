@@ -68,7 +68,7 @@ namespace LorraNo.GData
 
 		public void fetchOlTasks() {
 			OLTaskReceiver rec = new OLTaskReceiver( this );
-			OLTodoEumerator tasksEnum = new OLTodoEumerator(m_session);
+			OLTodoEnumerator tasksEnum = new OLTodoEnumerator(m_session);
 			tasksEnum.fetchOlTasks(rec);
 		}
 

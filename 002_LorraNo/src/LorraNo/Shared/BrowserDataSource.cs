@@ -114,7 +114,7 @@ namespace LorraNo.Shared
         public String getCurrentEvent()
         {
             AppointmentItem item = (AppointmentItem)m_currentItem;
-            String value = OLUtils.appintmentItemToString(item);
+            String value = OLUtils.appointmentItemToString(item);
             return value;
         }
 
@@ -946,7 +946,7 @@ namespace LorraNo.Shared
         [ComVisible (true)]
         public bool isInitialIndexComplete() 
         {
-            return LorraNo.Common.StateControl.instance.initailArchiveCompleted;
+            return LorraNo.Common.StateControl.instance.initialArchiveCompleted;
         }
 
         //Restart the server when something is wrong

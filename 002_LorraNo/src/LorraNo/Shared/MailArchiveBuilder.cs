@@ -75,7 +75,7 @@ namespace LorraNo.Shared
         private long getLastMailSyncTime()
         {
             long lastTime = Property.getLongProperty("last_mail_content_sync_time");
-            LorraNo.Common.StateControl.instance.initailArchiveCompleted = (lastTime != 0);
+            LorraNo.Common.StateControl.instance.initialArchiveCompleted = (lastTime != 0);
             return lastTime;
         }
 
@@ -89,7 +89,7 @@ namespace LorraNo.Shared
                 cat.execSimple(sql);
             }
 
-            LorraNo.Common.StateControl.instance.initailArchiveCompleted = true;
+            LorraNo.Common.StateControl.instance.initialArchiveCompleted = true;
         }
 
         protected String getHeading(String heading, String content)

@@ -61,7 +61,7 @@ namespace LorraNo.Shared
             catalog.execSimple("insert into properties (key,value) values('sync_gtask', 'false')");
             catalog.execSimple("insert into properties (key,value) values('current_user', '')");
 
-            Contact owner = AccountManager.instance.getCurrentUser2();
+            Contact owner = AccountManager.instance.getSessionUser();
             if (owner != null)
             {
                 Property.setPropertyNoLock(catalog, "current_user", owner.email);

@@ -90,7 +90,7 @@ namespace LorraNo.Shared
         {
             try
             {
-                String attendees = OLUtils.appintmentItemToString(item);
+                String attendees = OLUtils.appointmentItemToString(item);
                 cmdSender.invokeCall("updateCurrentEventAttendees",
                     new String[1] { attendees });
             }

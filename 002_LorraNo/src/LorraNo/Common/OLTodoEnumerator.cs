@@ -9,11 +9,11 @@ namespace LorraNo.Common
     /// Walks all task folders and passes each task due after today to a listener. If the listener
     /// returns false, enumeration stops everywhere.
     /// </summary>
-    public class OLTodoEumerator
+    public class OLTodoEnumerator
     {
         private NameSpace m_session;
 
-        public OLTodoEumerator(NameSpace session)
+        public OLTodoEnumerator(NameSpace session)
         {
             m_session = session;
         }
@@ -24,9 +24,9 @@ namespace LorraNo.Common
             String findStr = QueryMaker.findTaskAfterToday();
             // Restrict keeps only the matching items. Other item types can still appear in a task
             // folder, so each item's type is checked.
-            Items allEvents = folder.Items.Restrict(findStr);
+            Items tasks = folder.Items.Restrict(findStr);
 
-            foreach (var obj in allEvents)
+            foreach (var obj in tasks)
             {
                 if (obj is TaskItem)
                 {
@@ -39,8 +39,8 @@ namespace LorraNo.Common
 
         public void fetchOlTasks(TaskListener l)
         {
-            OLFolderEnumerator subFolderLst = new OLFolderEnumerator(m_session);
-            List<Folder> subFolders = subFolderLst.getTaskFolders();
+            OLFolderEnumerator folderEnumerator = new OLFolderEnumerator(m_session);
+            List<Folder> subFolders = folderEnumerator.getTaskFolders();
             for (int i = 0; i < subFolders.Count; i++)
             {
                 Folder f = subFolders[i];
