@@ -177,12 +177,12 @@ namespace LorraNo.Tests
             Assert.Equal(3, google().Count);
             Assert.Equal(4, calendar(app).Count);
             BrowserDataSource page = new BrowserDataSource(app.Session, null, null);
-            Assert.Contains(UINotification.MSG_GMAIL_FAILTURE, page.getNotification());
+            Assert.Contains(UINotification.MSG_GMAIL_FAILURE, page.getNotification());
 
             Assert.True(page.validateGmail(GMAIL, "pw8"));
             page.setProperties("gmail_pass=pw8");
             Assert.True(syncer(app).sync());
-            Assert.DoesNotContain(UINotification.MSG_GMAIL_FAILTURE, page.getNotification());
+            Assert.DoesNotContain(UINotification.MSG_GMAIL_FAILURE, page.getNotification());
             Assert.Equal(4, google().Count);
         }
 

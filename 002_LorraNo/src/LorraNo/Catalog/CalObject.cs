@@ -40,7 +40,7 @@ namespace LorraNo.Catalog
         /// <summary>
         /// By default there are no related rows to delete.
         /// </summary>
-        public virtual bool deleteRalations(SqliteCommand cmd)
+        public virtual bool deleteRelations(SqliteCommand cmd)
         {
             return true;
         }
@@ -63,9 +63,8 @@ namespace LorraNo.Catalog
                 id = cmd.LastInsertRowID();
                 return rc;
             }
-            catch (SqliteExecutionException e)
+            catch (SqliteExecutionException)
             {
-                String msg = e.Message;
             }
             return false;
         }

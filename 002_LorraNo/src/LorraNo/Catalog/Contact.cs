@@ -65,7 +65,7 @@ namespace LorraNo.Catalog
             "select id, email,gmail,fname,lname, share_to,share_from,last_note from contact WHERE ID>{0}";
 
         /* fname begins with */
-        public const String SQL_MATCH_FISRT_NAME =
+        public const String SQL_MATCH_FIRST_NAME =
             "select id, email,gmail,fname,lname, share_to,share_from,last_note from contact WHERE fname like '{0}%' ORDER BY fname";
 
         public const String SQL_MATCH_LAST_NAME =
@@ -280,7 +280,7 @@ namespace LorraNo.Catalog
         {
             return new SingleContactFetcher();
         }
-        public override Boolean deleteRalations(SqliteCommand cmd)
+        public override Boolean deleteRelations(SqliteCommand cmd)
         {
             return true;
         }
@@ -331,8 +331,7 @@ namespace LorraNo.Catalog
             if (fetcher.count() > 0)
             {
 
-                Contact contact = fetcher.getCalObject(0) as Contact;
-                return contact;
+                return fetcher.getCalObject(0) as Contact;
             }
 
             return null;
@@ -346,8 +345,7 @@ namespace LorraNo.Catalog
             if (fetcher.count() > 0)
             {
 
-                Contact contact = fetcher.getCalObject(0) as Contact;
-                return contact;
+                return fetcher.getCalObject(0) as Contact;
             }
 
             return null;

@@ -151,8 +151,8 @@ namespace LorraNo.Catalog
             String idColumn = calObject.idColumn();
 
             string sql = String.Format("SELECT MAX ({0}) FROM {1}", idColumn, tableName);
-            long newId = numberFromQueryString(sql);
-            return newId >= 0 ? newId + 1 : 1;
+            long maxId = numberFromQueryString(sql);
+            return maxId >= 0 ? maxId + 1 : 1;
         }
 
         /// <summary>

@@ -11,10 +11,9 @@ namespace LorraNo.Catalog
 
         public String getRootDir()
         {
-            // Uses local (non-roaming) application data despite the variable name.
-            String mydocDir = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-            String path = mydocDir + "\\" + Brand.getDataFolder() + "\\db\\";
-            return path;
+            // Uses local (non-roaming) application data.
+            String localAppDataDir = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+            return localAppDataDir + "\\" + Brand.getDataFolder() + "\\db\\";
         }
     }
 }

@@ -30,7 +30,7 @@ namespace LorraNo.Catalog {
     KEY_AUTO_REMOVE_MAIL_DAYS + "','" +
     KEY_SYNC_GCAL + "','" +
     KEY_SYNC_GCONTACT + "','" +
-    KEY_SYNC_SYNC_GTASK + "','" +
+    KEY_SYNC_GTASK + "','" +
     KEY_AUTO_SHARE + "','" +
     KEY_NOTIFY_SHARE + "','" +
     KEY_VERSION + "'";
@@ -44,7 +44,7 @@ namespace LorraNo.Catalog {
     public const String KEY_NOTIFY_SHARE = "notify_share";
     public const String KEY_SYNC_GCAL = "sync_gcal";
     public const String KEY_SYNC_GCONTACT = "sync_gcontact";
-    public const String KEY_SYNC_SYNC_GTASK = "sync_gtask";
+    public const String KEY_SYNC_GTASK = "sync_gtask";
     public const String KEY_AUTO_REMOVE_MAIL_DAYS = "auto_remove_mail_days";
     public const String KEY_LAST_MAIL_ARCHIVE_TIME = "last_mail_content_sync_time";
     public const String KEY_LAST_MAIL_SYNC_TIME = "last_mail_sync_time";

@@ -136,14 +136,14 @@ namespace LorraNo.Catalog
         /// </summary>
         private DateTime firstMatchByWeekDay(DateTime evtStart, DateTime match, DateTime rStart)
         {
-            DateTime storeSunday = evtStart.AddDays((0 - (int)evtStart.DayOfWeek));
-            DateTime curWeekOcurr = storeSunday.AddDays((int)match.DayOfWeek).Date;
+            DateTime sundayOfStartWeek = evtStart.AddDays((0 - (int)evtStart.DayOfWeek));
+            DateTime curWeekOccur = sundayOfStartWeek.AddDays((int)match.DayOfWeek).Date;
 
-            while (curWeekOcurr < rStart)
+            while (curWeekOccur < rStart)
             {
-                curWeekOcurr = curWeekOcurr.AddDays(7);
+                curWeekOccur = curWeekOccur.AddDays(7);
             }
-            return curWeekOcurr;
+            return curWeekOccur;
         }
         private DateTime findFirstMatchOccurrenceDateWeekly(DateTime evtStart, DateTime evtEnd, DateTime match)
         {
@@ -185,8 +185,8 @@ namespace LorraNo.Catalog
                 }
                 else
                 {
-                    DateTime sundayofEndMonth = endDayOfMonth.AddDays(0 - (int)endDayOfMonth.DayOfWeek - 7);
-                    return sundayofEndMonth.AddDays((int)evtStart.DayOfWeek);
+                    DateTime sundayOfEndMonth = endDayOfMonth.AddDays(0 - (int)endDayOfMonth.DayOfWeek - 7);
+                    return sundayOfEndMonth.AddDays((int)evtStart.DayOfWeek);
                 }
             }
             else
@@ -216,19 +216,19 @@ namespace LorraNo.Catalog
             DateTime rStart = getStartDate();
             // This moves back by the start date's day of the month, not evtStart's own day.
             DateTime firstDayOfMonth = evtStart.Date.AddDays(-rStart.Day + 1);
-            DateTime curOcurrence;
+            DateTime curOccurence;
             do
             {
 
-                curOcurrence = firstMatchByWeekDayInMonth(firstDayOfMonth, instance, evtStart);
+                curOccurence = firstMatchByWeekDayInMonth(firstDayOfMonth, instance, evtStart);
                 // Matches outside the pattern range are rejected. The loop still advances by the
                 // month interval.
-                if (curOcurrence == match && curOcurrence >= rStart && curOcurrence < rEnd)
+                if (curOccurence == match && curOccurence >= rStart && curOccurence < rEnd)
                 {
-                    return curOcurrence;
+                    return curOccurence;
                 }
                 firstDayOfMonth = firstDayOfMonth.AddMonths(intervalMonth);
-            } while (curOcurrence < rEnd && curOcurrence <= match);
+            } while (curOccurence < rEnd && curOccurence <= match);
             throw new Exception("No match date found");
         }
 
@@ -244,20 +244,20 @@ namespace LorraNo.Catalog
             DateTime rEnd = getEndDate();
             DateTime rStart = getStartDate();
             DateTime firstDayOfMonth = evtStart.Date.AddDays(-rStart.Day + 1);
-            DateTime curOcurrence;
+            DateTime curOccurence;
 
             do
             {
                 // Unlike the monthly version, the weekday comes from the pattern start rather than
                 // evtStart.
-                curOcurrence = firstMatchByWeekDayInMonth(firstDayOfMonth, instance, rStart);
-                if (curOcurrence == match && curOcurrence >= rStart && curOcurrence < rEnd)
+                curOccurence = firstMatchByWeekDayInMonth(firstDayOfMonth, instance, rStart);
+                if (curOccurence == match && curOccurence >= rStart && curOccurence < rEnd)
                 {
-                    return curOcurrence;
+                    return curOccurence;
                 }
                 // Only the year advances; the month stays at evtStart's month.
                 firstDayOfMonth = firstDayOfMonth.AddYears(intervalYear);
-            } while (curOcurrence < rEnd && curOcurrence <= match);
+            } while (curOccurence < rEnd && curOccurence <= match);
             throw new Exception("No match date found");
         }
 
@@ -277,14 +277,14 @@ namespace LorraNo.Catalog
         /// </summary>
         private DateTime firstMatchByMonthlyDate(DateTime evtStart, DateTime match, DateTime rStart)
         {
-            DateTime storeFirstDayOfMonth = evtStart.AddDays(-1 * evtStart.Day + 1);
-            DateTime curMonthOcurr = storeFirstDayOfMonth.AddDays(match.Day - 1).Date;
+            DateTime firstDayOfStartMonth = evtStart.AddDays(-1 * evtStart.Day + 1);
+            DateTime curMonthOccur = firstDayOfStartMonth.AddDays(match.Day - 1).Date;
 
-            while (curMonthOcurr < rStart)
+            while (curMonthOccur < rStart)
             {
-                curMonthOcurr = curMonthOcurr.AddMonths(1);
+                curMonthOccur = curMonthOccur.AddMonths(1);
             }
-            return curMonthOcurr;
+            return curMonthOccur;
         }
 
         private DateTime findFirstMatchOccurrenceDateMonthlyDate(DateTime evtStart, DateTime evtEnd, DateTime match)
@@ -295,19 +295,19 @@ namespace LorraNo.Catalog
             }
             int intervalMonth = intervalFromInfo(m_patternInfo);
             DateTime rEnd = getEndDate();
-            DateTime curMonthOcurr = firstMatchByMonthlyDate(evtStart, match, getStartDate());
-            DateTime firstOcurr = curMonthOcurr;
+            DateTime curMonthOccur = firstMatchByMonthlyDate(evtStart, match, getStartDate());
+            DateTime firstOccur = curMonthOccur;
             int months = 0;
             do
             {
-                if (curMonthOcurr == match)
+                if (curMonthOccur == match)
                 {
-                    return curMonthOcurr;
+                    return curMonthOccur;
                 }
                 // Counted from the first occurrence, so a day clamped in a short month is not kept.
                 months += intervalMonth;
-                curMonthOcurr = firstOcurr.AddMonths(months);
-            } while (curMonthOcurr < rEnd && curMonthOcurr <= match);
+                curMonthOccur = firstOccur.AddMonths(months);
+            } while (curMonthOccur < rEnd && curMonthOccur <= match);
             throw new Exception("No match date found");
 
         }
@@ -322,26 +322,26 @@ namespace LorraNo.Catalog
             int intervalYear = intervalFromInfo(m_patternInfo);
             DateTime rEnd = getEndDate();
 
-            DateTime curYearOcurr = firstMatchByMonthlyDate(evtStart, match, getStartDate());
-            DateTime firstOcurr = curYearOcurr;
+            DateTime curYearOccur = firstMatchByMonthlyDate(evtStart, match, getStartDate());
+            DateTime firstOccur = curYearOccur;
             int years = 0;
             do
             {
-                if (curYearOcurr == match)
+                if (curYearOccur == match)
                 {
-                    return curYearOcurr;
+                    return curYearOccur;
                 }
                 // Counted from the first occurrence, so a 29 February clamped to the 28th is not kept.
                 years += intervalYear;
-                curYearOcurr = firstOcurr.AddYears(years);
-            } while (curYearOcurr < rEnd && curYearOcurr <= match);
+                curYearOccur = firstOccur.AddYears(years);
+            } while (curYearOccur < rEnd && curYearOccur <= match);
             throw new Exception("No match date found");
         }
 
         /// <summary>
         /// UNKNOWN and DAILY_WEEK_DAY are not handled and throw here.
         /// </summary>
-        public DateTime findFirstMatchOccurranceDate(DateTime evtStart, DateTime evtEnd, DateTime match)
+        public DateTime findFirstMatchOccurrenceDate(DateTime evtStart, DateTime evtEnd, DateTime match)
         {
             RecurringType rType = typeFromInfo(m_patternInfo);
             if (rType == RecurringType.DAILY_DATE)
@@ -562,8 +562,7 @@ namespace LorraNo.Catalog
             ulong interval = (ulong)(olPattern.Interval == 0 ? 1 : olPattern.Interval); // An interval of zero is not possible, it should at least be 1.
             ulong patternInfo = makeRecurringInfo(type, interval, mask);
 
-            RecurringPattern recur = new RecurringPattern(startDate, endDate, patternInfo);
-            return recur;
+            return new RecurringPattern(startDate, endDate, patternInfo);
         }
 
     }

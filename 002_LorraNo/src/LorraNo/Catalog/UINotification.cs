@@ -8,7 +8,7 @@ namespace LorraNo.Catalog
 {
     public class UINotification
     {
-        public const String MSG_GMAIL_FAILTURE = "Failed to logon to GMail";
+        public const String MSG_GMAIL_FAILURE = "Failed to logon to GMail";
 
         protected NotificationId m_id;
         protected String m_msg;
@@ -60,7 +60,7 @@ namespace LorraNo.Catalog
     /// Notice shown when logon to the mail account fails.
     /// </summary>
     public class GmailFailure:UINotification {
-        public GmailFailure():base(NotificationId.GMAIL_FAILURE, UINotification.MSG_GMAIL_FAILTURE) {}
+        public GmailFailure():base(NotificationId.GMAIL_FAILURE, UINotification.MSG_GMAIL_FAILURE) {}
     }
 
 

@@ -32,12 +32,10 @@ namespace LorraNo.Catalog
         public string getResult()
         {
             StringBuilder sb = new StringBuilder(1000);
-            string source;
 
             // Source strings are joined in dictionary enumeration order with no separator added.
             foreach(Contact c in contacts.Values) {
-                source = c.toSourceString();
-                sb.Append(source);
+                sb.Append(c.toSourceString());
             }
 
             return sb.ToString();
