@@ -9,7 +9,6 @@ using Google.GData.Extensions;
 
 using Google.GData.Client;
 
-using ExceptionTreatment = LorraNo.Helpers.Log;
 
 namespace LorraNo.GData
 {
@@ -234,7 +233,7 @@ namespace LorraNo.GData
             }
          }
 
-        public static void GContactOlContact(Contact entry, Microsoft.Office.Interop.Outlook.ContactItem item)
+        public static void GContact2OlContact(Contact entry, Microsoft.Office.Interop.Outlook.ContactItem item)
         {
             // Passing no client means a missing primary email is fixed only in memory, not on the
             // server.

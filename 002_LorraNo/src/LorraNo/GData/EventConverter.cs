@@ -120,8 +120,8 @@ namespace LorraNo.GData
          **/
         private static string getTZID(DateTime dt)
         {
-            System.TimeZoneInfo loacl = System.TimeZoneInfo.Local;
-            TimeSpan timeSpan = loacl.BaseUtcOffset;
+            System.TimeZoneInfo local = System.TimeZoneInfo.Local;
+            TimeSpan timeSpan = local.BaseUtcOffset;
             
             // The cast truncates toward zero, so a half-hour offset like +5:30 becomes 5 and -3:30
             // becomes -3; both then miss the map.
@@ -148,7 +148,7 @@ namespace LorraNo.GData
             iCalDateTime icalDt = new iCalDateTime(dt);
 
             iCalDateTimeSerializer dts = new iCalDateTimeSerializer(icalDt);
-            String dtFormated = dts.SerializeToString();
+            String dtFormatted = dts.SerializeToString();
             if (allDay)
             {
                 builder.Append(token);
@@ -161,7 +161,7 @@ namespace LorraNo.GData
                 builder.Append(tzid);
                 builder.Append(":");
             }
-            builder.Append(dtFormated);
+            builder.Append(dtFormatted);
             builder.Append("\r\n");
 
 
@@ -172,7 +172,7 @@ namespace LorraNo.GData
             iCalDateTime icalDt = new iCalDateTime(dt);
 
             iCalDateTimeUTCSerializer dts = new iCalDateTimeUTCSerializer(icalDt);
-            String dtFormated = dts.SerializeToString();
+            String dtFormatted = dts.SerializeToString();
             if (allDay)
             {
                 builder.Append(token);
@@ -183,14 +183,14 @@ namespace LorraNo.GData
                 builder.Append(token);
                 builder.Append(":");
             }
-            builder.Append(dtFormated);
+            builder.Append(dtFormatted);
             builder.Append("\r\n");
 
 
         }
 
 
-        private static void converRecurringEvent(AppointmentItem item, EventEntry entry)
+        private static void convertRecurringEvent(AppointmentItem item, EventEntry entry)
         {
             item.GetRecurrencePattern();
 
@@ -212,8 +212,8 @@ namespace LorraNo.GData
             }
             RRULE pattern = olRecurrence2GRecurrence(item.GetRecurrencePattern());
 
-            ISerializable ser1 = SerializerFactory.Create(pattern);
-            String s = ser1.SerializeToString();
+            ISerializable serializer = SerializerFactory.Create(pattern);
+            String s = serializer.SerializeToString();
 
             builder.Append("RRULE:");
             builder.Append(s);
@@ -222,9 +222,9 @@ namespace LorraNo.GData
             // The whole recurrence text goes into one Recurrence value: DTSTART and DTEND lines,
             // then the RRULE line, each ending in CRLF. extractRule later depends on the rule
             // sitting on its own line that starts with "RRULE".
-            Recurrence hack = new Recurrence();
-            hack.Value = builder.ToString();
-            entry.Recurrence = hack;
+            Recurrence recurrence = new Recurrence();
+            recurrence.Value = builder.ToString();
+            entry.Recurrence = recurrence;
 
         }
 
@@ -252,7 +252,7 @@ namespace LorraNo.GData
 
             if (item.IsRecurring)
             {
-                converRecurringEvent(item, entry);
+                convertRecurringEvent(item, entry);
             }
             else
             {
@@ -456,15 +456,14 @@ namespace LorraNo.GData
 
         #region convert one entry from Google to Outlook
 
-        public static string getOrgnizerEmail(EventEntry entry)
+        public static string getOrganizerEmail(EventEntry entry)
         {
             foreach (Who who in entry.Participants)
             {
                 String rel = who.Rel;
                 if ("http://schemas.google.com/g/2005#event.organizer".Equals(rel))
                 {
-                    String emailString = who.Email;
-                    return emailString;
+                    return who.Email;
                 }
             }
             return null;
@@ -503,12 +502,11 @@ namespace LorraNo.GData
 
             foreach (Who who in entry.Participants)
             {
-                Who wAttendee = who;
                 // A participant is skipped only when it is both the current user and the
                 // configured gmail address. A current user with any other address is added as
                 // organizer.
-                if (LorraNo.Common.AccountManager.instance.isCurrentUser(wAttendee.Email)
-                    && wAttendee.Email.Equals(gmail))
+                if (LorraNo.Common.AccountManager.instance.isCurrentUser(who.Email)
+                    && who.Email.Equals(gmail))
                 {
                     // skip the account itself
 
@@ -516,26 +514,26 @@ namespace LorraNo.GData
                 else
                 {
 
-                    Microsoft.Office.Interop.Outlook.Recipient recipient = item.Recipients.Add(wAttendee.Email);
+                    Microsoft.Office.Interop.Outlook.Recipient recipient = item.Recipients.Add(who.Email);
 
-                    if (LorraNo.Common.AccountManager.instance.isCurrentUser(wAttendee.Email))
+                    if (LorraNo.Common.AccountManager.instance.isCurrentUser(who.Email))
                     {
                         recipient.Type = (int)OlMeetingRecipientType.olOrganizer;
                         continue;
                     }
                     // A missing attendee type means required. An unrecognised type value leaves
                     // whatever type Outlook gave the newly added recipient.
-                    if (wAttendee.Attendee_Type == null)
+                    if (who.Attendee_Type == null)
                     {
                         recipient.Type = (int)OlMeetingRecipientType.olRequired;
                     }
                     else
                     {
-                        if ("http://schemas.google.com/g/2005#event.required" == wAttendee.Attendee_Type.Value)
+                        if ("http://schemas.google.com/g/2005#event.required" == who.Attendee_Type.Value)
                         {
                             recipient.Type = (int)OlMeetingRecipientType.olRequired;
                         }
-                        else if ("http://schemas.google.com/g/2005#event.optional" == wAttendee.Attendee_Type.Value)
+                        else if ("http://schemas.google.com/g/2005#event.optional" == who.Attendee_Type.Value)
                         {
                             recipient.Type = (int)OlMeetingRecipientType.olOptional;
                         }
@@ -555,7 +553,7 @@ namespace LorraNo.GData
 
 
 
-        private static void tranferTimes(EventEntry entry, AppointmentItem item)
+        private static void transferTimes(EventEntry entry, AppointmentItem item)
         {
             try
             {
@@ -582,8 +580,8 @@ namespace LorraNo.GData
             }
             catch (Exception e)
             {
-                Log.error("tranferTimes:" + e.Message);
-                Log.error("tranferTimes:" + e.StackTrace);
+                Log.error("transferTimes:" + e.Message);
+                Log.error("transferTimes:" + e.StackTrace);
             }
         }
 
@@ -592,7 +590,7 @@ namespace LorraNo.GData
          */
         public static void eventEntry2OlEvent(EventEntry entry, AppointmentItem item, bool isUpdate)
         {
-            tranferTimes(entry, item);
+            transferTimes(entry, item);
 
             item.Subject = entry.Title.Text;
             if (entry.Content != null)

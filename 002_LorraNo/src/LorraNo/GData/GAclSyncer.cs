@@ -64,7 +64,7 @@ namespace LorraNo.GData
             calClient.getAcls(this);
         }
 
-        public bool processAclEntrty(AclEntry acl)
+        public bool processAclEntry(AclEntry acl)
         {
             // A public or domain entry names no address, so there is no contact to match.
             if (acl.Scope.Value != null)
@@ -148,19 +148,19 @@ namespace LorraNo.GData
             try
             {
 
-                ContactFetcher fetcher1 = new ContactFetcher();
+                ContactFetcher fetcher = new ContactFetcher();
                 using (DBCatalog catalog = CatalogFactory.catalog())
                 {
-                    catalog.fetch(fetcher1, "select id, email,gmail,fname,lname, share_to,share_from,last_note from contact WHERE share_to=" + ((int)(Contact.ShareState.markedToShare)));
+                    catalog.fetch(fetcher, "select id, email,gmail,fname,lname, share_to,share_from,last_note from contact WHERE share_to=" + ((int)(Contact.ShareState.markedToShare)));
                 }
-                for (int i = 0; i < fetcher1.count(); i++)
+                for (int i = 0; i < fetcher.count(); i++)
                 {
                     if(stop())
                     {
                         break;
                     }
 
-                    Contact contact = fetcher1.getCalObject(i) as Contact;
+                    Contact contact = fetcher.getCalObject(i) as Contact;
                     if ("none".Equals(contact.gmail))
                     {
                         continue;
@@ -204,14 +204,14 @@ namespace LorraNo.GData
             try
             {
 
-                ContactFetcher fetcher1 = new ContactFetcher();
+                ContactFetcher fetcher = new ContactFetcher();
                 using (DBCatalog catalog = CatalogFactory.catalog())
                 {
-                    catalog.fetch(fetcher1, "select id, email,gmail,fname,lname, share_to,share_from,last_note from contact WHERE share_to=" + ((int)Contact.ShareState.markedUnshare));
+                    catalog.fetch(fetcher, "select id, email,gmail,fname,lname, share_to,share_from,last_note from contact WHERE share_to=" + ((int)Contact.ShareState.markedUnshare));
                 }
-                for (int i = 0; i < fetcher1.count(); i++)
+                for (int i = 0; i < fetcher.count(); i++)
                 {
-                    Contact contact = fetcher1.getCalObject(i) as Contact;
+                    Contact contact = fetcher.getCalObject(i) as Contact;
                     // With no ACL entry to revoke, the mark is just cleared locally.
                     if (!gacls.ContainsKey(contact.gmail) || "none".Equals(contact.gmail))
                     {
@@ -243,19 +243,19 @@ namespace LorraNo.GData
 
         private void updateShareTo()
         {
-            ContactFetcher fetcher1 = new ContactFetcher();
+            ContactFetcher fetcher = new ContactFetcher();
             try
             {
                 using (DBCatalog catalog = CatalogFactory.catalog())
                 {
-                    catalog.fetch(fetcher1, "select id, email,gmail,fname,lname, share_to,share_from,last_note from contact WHERE share_to=" + ((int)Contact.ShareState.shared));
-                    for (int i = 0; i < fetcher1.count(); i++)
+                    catalog.fetch(fetcher, "select id, email,gmail,fname,lname, share_to,share_from,last_note from contact WHERE share_to=" + ((int)Contact.ShareState.shared));
+                    for (int i = 0; i < fetcher.count(); i++)
                     {
-                        Contact contact = fetcher1.getCalObject(i) as Contact;
+                        Contact contact = fetcher.getCalObject(i) as Contact;
                         if (!gacls.ContainsKey(contact.gmail) && !gacls.ContainsKey(contact.email))
                         {
-                            // Status 0 is written for contacts whose ACL entry has disappeared.
-                            updateShareTo(catalog, contact.email, 0);
+                            // noShare is written for contacts whose ACL entry has disappeared.
+                            updateShareTo(catalog, contact.email, (int)Contact.ShareState.noShare);
                         }
                     }
                 }

@@ -135,17 +135,17 @@ namespace LorraNo.GData
                 fetchBusyFree(gmail);
             }
 
-            ContactFetcher closeFetcher = new ContactFetcher();
+            ContactFetcher contactFetcher = new ContactFetcher();
             using (DBCatalog catalog = CatalogFactory.catalog())
             {
                 // Contacts whose gmail is the literal 'none' are left out.
-                catalog.fetch(closeFetcher, "select id, email,gmail,fname,lname, share_to,share_from,last_note from contact WHERE gmail!='none'");
+                catalog.fetch(contactFetcher, "select id, email,gmail,fname,lname, share_to,share_from,last_note from contact WHERE gmail!='none'");
             }
 
             List<FetchInfo> list = new List<FetchInfo>();
-            for (int i = 0; i < closeFetcher.count() && !stop(); i++)
+            for (int i = 0; i < contactFetcher.count() && !stop(); i++)
             {
-                Contact c = (Contact)closeFetcher.getCalObject(i);
+                Contact c = (Contact)contactFetcher.getCalObject(i);
                 FetchInfo info = new FetchInfo(c, i);
                 
                 if(Utils.isValidEmail(c.gmail))
@@ -157,14 +157,14 @@ namespace LorraNo.GData
             updateShareStatus(list);
         }
 
-        private long lastLuanch = 0;
+        private long lastLaunch = 0;
         /// <summary>
         /// Allows opening the captcha-unlock page at most once an hour.
         /// </summary>
         private bool shouldLaunch()
         {
             long now = TimeConverter.dateTimeToSecond(DateTime.Now);
-            if (now > lastLuanch + 3600)
+            if (now > lastLaunch + 3600)
             {
                 return true;
             }
@@ -188,7 +188,7 @@ namespace LorraNo.GData
                 if (shouldLaunch())
                 {
                     ProcessUtility.openUrlInBrowser("https://www.google.com/accounts/DisplayUnlockCaptcha");
-                    lastLuanch = TimeConverter.dateTimeToSecond(DateTime.Now);
+                    lastLaunch = TimeConverter.dateTimeToSecond(DateTime.Now);
                 }
 
             }

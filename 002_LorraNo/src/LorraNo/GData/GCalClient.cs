@@ -125,16 +125,15 @@ namespace LorraNo.GData
         {
             Uri postUri = new Uri(feedUri);
 
-            AtomEntry insertedEntry = service.Insert(postUri, entry);
-            return (EventEntry)insertedEntry;
+            return service.Insert(postUri, entry);
         }
 
-        public EventEntry createEvent(String entryTitle, String conetnt, String location, DateTime start, DateTime end, String recurData)
+        public EventEntry createEvent(String entryTitle, String content, String location, DateTime start, DateTime end, String recurData)
         {
             EventEntry entry = new EventEntry();
 
             entry.Title.Text = entryTitle;
-            entry.Content.Content = conetnt;
+            entry.Content.Content = content;
             Where eventLocation = new Where();
 
             eventLocation.ValueString = location;
@@ -245,8 +244,7 @@ namespace LorraNo.GData
         public AclEntry updateEntry(AclEntry entry, AclRole newRole)
         {
             entry.Role = newRole;
-            AclEntry updatedEntry = entry.Update() as AclEntry;
-            return updatedEntry;
+            return entry.Update() as AclEntry;
         }
 
         /// <summary>
@@ -307,7 +305,7 @@ namespace LorraNo.GData
                     var aclFeed = service.Query(new AclQuery(link.HRef.ToString()));
                     foreach (AclEntry acl in aclFeed.Entries)
                     {
-                        if (!aclProcessor.processAclEntrty(acl))
+                        if (!aclProcessor.processAclEntry(acl))
                         {
                             return;
                         }
@@ -319,10 +317,10 @@ namespace LorraNo.GData
         /// Reads the user's busy blocks between the two dates straight from the free/busy XML feed;
         /// only the date parts of the bounds are sent.
         /// </summary>
-        public List<When> getFreeBusy(String user, DateTime starDate, DateTime endDate)
+        public List<When> getFreeBusy(String user, DateTime startDate, DateTime endDate)
         {
 
-            String url = BUSY_FEED + user + "?start-min=" + starDate.ToString(DATETIME_FORMAT, CultureInfo.InvariantCulture)
+            String url = BUSY_FEED + user + "?start-min=" + startDate.ToString(DATETIME_FORMAT, CultureInfo.InvariantCulture)
                                                     + "&start-max=" + endDate.ToString(DATETIME_FORMAT, CultureInfo.InvariantCulture);
 
             Uri uri = new Uri(url);
@@ -332,7 +330,6 @@ namespace LorraNo.GData
                 doc = XDocument.Load(stream);
             }
             XElement root = doc.Root;
-            String rootName = root.Name.LocalName;
 
             # region Get busy info
             // Only "busy" children and their "when" children count; other elements are skipped,
@@ -363,24 +360,21 @@ namespace LorraNo.GData
                     var attributes = busy.Attributes();
                     When when = new When();
 
-                    foreach (XAttribute ele in attributes)
+                    foreach (XAttribute attribute in attributes)
                     {
 
-                        if (ele.Name.LocalName.Equals("startTime"))
+                        if (attribute.Name.LocalName.Equals("startTime"))
                         {
                             // Times are parsed with the invariant culture so the feed's format
                             // does not depend on the machine's locale, then shifted to local time
                             // for display.
-                            when.StartTime = DateTime.Parse(ele.Value, invariant).ToLocalTime();
+                            when.StartTime = DateTime.Parse(attribute.Value, invariant).ToLocalTime();
                         }
-                        else if (ele.Name.LocalName.Equals("endTime"))
+                        else if (attribute.Name.LocalName.Equals("endTime"))
                         {
-                            when.EndTime = DateTime.Parse(ele.Value, invariant).ToLocalTime();
+                            when.EndTime = DateTime.Parse(attribute.Value, invariant).ToLocalTime();
                         }
                     }
-                    
-                    DateTime d1 = when.StartTime;
-                    DateTime d2 = when.EndTime;
 
                     // A "when" lacking either attribute is still added, with that time left at its
                     // default.

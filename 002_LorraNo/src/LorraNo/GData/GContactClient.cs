@@ -29,8 +29,7 @@ namespace LorraNo.GData
             // first.
             rs.AutoPaging = true;
         
-            ContactsRequest cr = new ContactsRequest(rs);
-            return cr;
+            return new ContactsRequest(rs);
         }
 
         public bool getAllGroups(GContactGroupListener l)

@@ -15,7 +15,7 @@ namespace LorraNo.GData
 
 	public interface GCalAclProcessor
 	{
-		bool processAclEntrty(AclEntry acl);
+		bool processAclEntry(AclEntry acl);
 	}
 
 	public interface GContactListener
