@@ -190,7 +190,7 @@ namespace LorraNo.Tests
             // A cached chart starting today is read 48 characters (one day) further for tomorrow.
             char[] chart = new string('0', 1440).ToCharArray();
             chart[48 + 5] = chart[48 + 47] = '1';
-            BusyMapCache.instance().addBimapEntry("nobody@corpd.example", new BusyMap(DateTime.Today, new string(chart)));
+            BusyMapCache.instance().addBusyMapEntry("nobody@corpd.example", new BusyMap(DateTime.Today, new string(chart)));
             Assert.Equal((1UL << 5) | (1UL << 47), new OLBusyMapFetcher(AccountManager.instance.session, "nobody@corpd.example", DateTime.Today.AddDays(1)).getDayBusyMap());
         }
     }

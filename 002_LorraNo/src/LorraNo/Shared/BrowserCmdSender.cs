@@ -28,12 +28,12 @@ namespace LorraNo.Shared
         
         public bool invokeCall(String functionName, String[] args)
         {
-            String ret = Convert.ToString(invokeCall2(functionName, args));
+            String ret = Convert.ToString(invokeCallObject(functionName, args));
             // Only an exact "OK" counts as success.
             return "OK".Equals(ret);
         }
 
-        public Object invokeCall2(String functionName, String[] args)
+        public Object invokeCallObject(String functionName, String[] args)
         {
             String title = browser.DocumentTitle;
             // Calls go through only when the page has this title, which keeps scripts from running
@@ -54,14 +54,14 @@ namespace LorraNo.Shared
             }
             catch (Exception e)
             {
-                Helpers.Log.error("invokeCall2:" + functionName + ", " + e.Message);
+                Helpers.Log.error("invokeCallObject:" + functionName + ", " + e.Message);
             }
             return "";
         }
 
         public String invokeCallString(String functionName, String[] args)
         {
-            return Convert.ToString(invokeCall2(functionName, args));
+            return Convert.ToString(invokeCallObject(functionName, args));
         }
 
     }

@@ -54,7 +54,7 @@ namespace LorraNo.Shared
         private const int SET_FEATURE_ON_THREAD_RESTRICTED = 0x00000080;
 
         [DllImport("wininet.dll", SetLastError = true, CharSet = CharSet.Auto)]
-        public static extern bool InternetSetCookie(string lpszUrlName, string lbszCookieName, string lpszCookieData);
+        public static extern bool InternetSetCookie(string lpszUrlName, string lpszCookieName, string lpszCookieData);
 
         [DllImport("urlmon.dll")]
         [PreserveSig]

@@ -114,8 +114,7 @@ namespace LorraNo.Shared
         public String getCurrentEvent()
         {
             AppointmentItem item = (AppointmentItem)m_currentItem;
-            String value = OLUtils.appointmentItemToString(item);
-            return value;
+            return OLUtils.appointmentItemToString(item);
         }
 
         [ComVisible(true)]
@@ -403,7 +402,6 @@ namespace LorraNo.Shared
         private MailInfo mailInfoFromSelectedMailItem()
         {
             Object selectedItem = null;
-            MailInfo reminder = null;
             Selection selection = null;
             try {
                 selection = m_session.Application.ActiveExplorer().Selection;
@@ -421,14 +419,12 @@ namespace LorraNo.Shared
 
                 if (selectedItem is MailItem)
                 {
-                    reminder = MailManager.mailItemToMailInfo((MailItem)selectedItem);
-                    return reminder;
+                    return MailManager.mailItemToMailInfo((MailItem)selectedItem);
 
                 }
                 else if (selectedItem is MeetingItem)
                 {
-                    reminder = MailManager.meetingItemToMailInfo((MeetingItem)selectedItem);
-                    return reminder;
+                    return MailManager.meetingItemToMailInfo((MeetingItem)selectedItem);
                 }
             }
             catch (Exception e)
@@ -442,14 +438,14 @@ namespace LorraNo.Shared
         [ComVisible(true)]
         public String getSelectedMailInfo()
         {
-            MailInfo reminder = mailInfoFromSelectedMailItem();
-            if (reminder == null || reminder.sender == null)
+            MailInfo info = mailInfoFromSelectedMailItem();
+            if (info == null || info.sender == null)
             {
-                reminder = new MailInfo("None", "None", 0);
+                info = new MailInfo("None", "None", 0);
                 LorraNo.Catalog.Contact selfContact = new LorraNo.Catalog.Contact("none@none.com", "None", "None");
-                reminder.sender = selfContact;
+                info.sender = selfContact;
             }
-            return reminder.toSourceString();
+            return info.toSourceString();
         }
 
         [ComVisible(true)]
@@ -674,13 +670,13 @@ namespace LorraNo.Shared
             MeetingItem meetingItem = m_session.GetItemFromID(entryId) as MeetingItem;
             if (meetingItem != null)
             {
-                return (meetingItem as MeetingItem).Subject;
+                return meetingItem.Subject;
             }
 
             AppointmentItem apptItem = m_session.GetItemFromID(entryId) as AppointmentItem;
             if (apptItem != null)
             {
-                return (apptItem as AppointmentItem).Subject;
+                return apptItem.Subject;
             }
 
             throw new Exception("Cannot find the ID");
@@ -836,11 +832,11 @@ namespace LorraNo.Shared
         public String getArchivePath(String dateStr, String itemId, String itemMd5)
         {
             DateTime date = TimeConverter.parseMsgDateTime(dateStr);
-            String dirName = OLUtils.archivePathFromDateAndId(date, itemId, itemMd5);
-            FileInfo attDir = new FileInfo(dirName);
-            if (attDir.Exists)
+            String archivePath = OLUtils.archivePathFromDateAndId(date, itemId, itemMd5);
+            FileInfo archiveFile = new FileInfo(archivePath);
+            if (archiveFile.Exists)
             {
-                return dirName;
+                return archivePath;
             }
 
             return "";
@@ -909,8 +905,7 @@ namespace LorraNo.Shared
         [ComVisible(true)]
         public String getNotification()
         {
-            String notification = LorraNo.Common.NotificationCenter.instance.notificationSource();
-            return notification;
+            return LorraNo.Common.NotificationCenter.instance.notificationSource();
         }
 
         [ComVisible(true)]
@@ -935,7 +930,7 @@ namespace LorraNo.Shared
         {
             try {
                 if (cmd.Equals("Paste")) {
-                    m_browser.Browser.Document.ExecCommand((String)cmd,false,null);
+                    m_browser.Browser.Document.ExecCommand(cmd,false,null);
                 } else if (data.Length > 0) {
                     Clipboard.SetDataObject(data, true);
                 }

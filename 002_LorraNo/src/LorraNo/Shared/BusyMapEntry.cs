@@ -80,7 +80,7 @@ namespace LorraNo.Shared
         /// Replaces any entry for the address; removing a missing key does nothing, so Add never
         /// meets a duplicate.
         /// </summary>
-        public void addBimapEntry(string email, BusyMap entry)
+        public void addBusyMapEntry(string email, BusyMap entry)
         {
             lock(this)
             {

@@ -16,7 +16,7 @@ namespace LorraNo.Shared
 {
     public class LorraNoSyncer : DataSyncer
     {
-        private long aclRount = 0;
+        private long aclRound = 0;
         private bool initialSync = true;
         GAclSyncer aclSyncer = new GAclSyncer();
 
@@ -41,8 +41,8 @@ namespace LorraNo.Shared
                     {
                         initialSync = false;
                     }
-                    aclRount++;
-                    if (aclRount % 3 == 0 || m_ctl.syncAcls)
+                    aclRound++;
+                    if (aclRound % 3 == 0 || m_ctl.syncAcls)
                     {
                         m_ctl.syncAcls = false;
                         aclSyncer.doSync();
@@ -167,8 +167,8 @@ namespace LorraNo.Shared
                     reqCount = 0;
                 }
             }
-            // aclRount is 0 only before the first round of doSync, so no ACL refresh happens then.
-            if (refreshAcl && aclRount != 0)
+            // aclRound is 0 only before the first round of doSync, so no ACL refresh happens then.
+            if (refreshAcl && aclRound != 0)
             {
                 aclSyncer.doSync();
             }

@@ -305,8 +305,7 @@ namespace LorraNo.Shared
             int hours = getMailSyncHours();
             String query = QueryMaker.findMailInLastNHours(hours);
             MailArchiver archiver = new MailArchiver(this);
-            bool rc = queryForItems(folder, archiver, query);
-            return rc;
+            return queryForItems(folder, archiver, query);
         }
 
         public bool archiveEventsFromFolder(Folder folder)
@@ -317,8 +316,7 @@ namespace LorraNo.Shared
             // events after today.
             if (initCalendarDone) query = QueryMaker.findEventAfterToday();
 
-            bool rc = queryForItems(folder, archiver, query);
-            return rc;
+            return queryForItems(folder, archiver, query);
         }
 
         private int getMailSyncHours()
@@ -376,8 +374,8 @@ namespace LorraNo.Shared
             if (days == 0) return;
             try
             {
-                MailFolerRemover mfolderArchiver = new MailFolerRemover(this);
-                enumerateMailFolders(mfolderArchiver);
+                MailFolderRemover mfolderRemover = new MailFolderRemover(this);
+                enumerateMailFolders(mfolderRemover);
             }
             catch (System.Exception e)
             {
@@ -438,8 +436,7 @@ namespace LorraNo.Shared
             MailRemover mremover = new MailRemover(this);
             Log.info("Remove Mail query, folder=" + folder.Name + "  query=" + query);
 
-            bool rc = queryForItems(folder, mremover, query);
-            return rc;
+            return queryForItems(folder, mremover, query);
         }
 
         public bool isArchived(ItemWrapper wrapper)
@@ -518,11 +515,11 @@ namespace LorraNo.Shared
         }
     }
 
-    public class MailFolerRemover : FolderListener
+    public class MailFolderRemover : FolderListener
     {
         MailArchiveBuilder builder;
 
-        public MailFolerRemover(MailArchiveBuilder builder)
+        public MailFolderRemover(MailArchiveBuilder builder)
         {
             this.builder = builder;
         }

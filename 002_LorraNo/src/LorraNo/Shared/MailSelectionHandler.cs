@@ -59,7 +59,7 @@ namespace LorraNo.Shared
                     return;
                 }
 
-                cmdSender.invokeCall("setCurrentSelectedMailInfo",
+                cmdSender.invokeCall(BrowserCmdSender.SET_CURRENT_SELECTED_MAIL,
                 new String[1] { info.toSourceString() });
             }
             catch (Exception)

@@ -24,19 +24,19 @@ namespace LorraNo.Shared
         /// Each hour from the cached start adds two characters; e.g. a date 24 hours later gives
         /// offset 24 and begins at character 48.
         /// </summary>
-        ulong bigmapFromCaheEntry(BusyMap catcheEntry, DateTime dt)
+        ulong busyMapFromCacheEntry(BusyMap cacheEntry, DateTime dt)
         {
             ulong busyMap = 0;
             ulong mask = 1;
             // The cast to int is applied before the division, and whole hours only are kept.
-            int offset = (int)(TimeConverter.dateTimeToSecond(dt) - TimeConverter.dateTimeToSecond(catcheEntry.start)) / 3600;
+            int offset = (int)(TimeConverter.dateTimeToSecond(dt) - TimeConverter.dateTimeToSecond(cacheEntry.start)) / 3600;
             int charOffset = offset * 2;
             // 48 half-hours fill bits 0 to 47 of the 64-bit map, with bit i for the i-th half-hour
             // of the day.
             int charLen = 48;//the count of half hours in a day.
 
             // Throws if the cached chart is shorter than offset plus 48 characters.
-            char[] chars = catcheEntry.busyChart.ToCharArray(charOffset, charLen);
+            char[] chars = cacheEntry.busyChart.ToCharArray(charOffset, charLen);
             for (int i = 0; i < charLen; i++)
             {
                 if (chars[i] == '1')
@@ -70,7 +70,7 @@ namespace LorraNo.Shared
 
                 //record the result to the cache.
                 BusyMap cache = new BusyMap(m_date, rawBusyStatus);
-                BusyMapCache.instance().addBimapEntry(email, cache);
+                BusyMapCache.instance().addBusyMapEntry(email, cache);
             }
             catch (Exception e)
             {
@@ -92,9 +92,9 @@ namespace LorraNo.Shared
                 return busyMap;
             }
                     
-            Outlook.ExchangeDistributionList list = (Outlook.ExchangeDistributionList)addrEntry.GetExchangeDistributionList();
-            Outlook.AddressEntries _entries = list.GetExchangeDistributionListMembers();
-            foreach (Outlook.AddressEntry entry in _entries)
+            Outlook.ExchangeDistributionList list = addrEntry.GetExchangeDistributionList();
+            Outlook.AddressEntries members = list.GetExchangeDistributionListMembers();
+            foreach (Outlook.AddressEntry entry in members)
             {
                 try
                 {
@@ -117,7 +117,7 @@ namespace LorraNo.Shared
                     {
                         // An unresolved member gives what the cache holds for it, or nothing.
                         BusyMap cached = BusyMapCache.instance().getBusyMap(email, m_date);
-                        busyMap |= (cached != null) ? bigmapFromCaheEntry(cached, m_date) : 0;
+                        busyMap |= (cached != null) ? busyMapFromCacheEntry(cached, m_date) : 0;
                     }
                     count++;
                 }
@@ -146,7 +146,7 @@ namespace LorraNo.Shared
             
             if (entry != null)
             {
-                return bigmapFromCaheEntry(entry, m_date);
+                return busyMapFromCacheEntry(entry, m_date);
             }
             else
             {
@@ -161,16 +161,16 @@ namespace LorraNo.Shared
         public ulong getDayBusyMapDirect()
         {
             ulong busyMap = 0;
-            Outlook.Recipient _recipient = m_session.CreateRecipient(m_email);
-            if (_recipient.Resolve())
+            Outlook.Recipient recipient = m_session.CreateRecipient(m_email);
+            if (recipient.Resolve())
             {
-                if (_recipient.AddressEntry.AddressEntryUserType == Outlook.OlAddressEntryUserType.olExchangeDistributionListAddressEntry)
+                if (recipient.AddressEntry.AddressEntryUserType == Outlook.OlAddressEntryUserType.olExchangeDistributionListAddressEntry)
                 {
-                    busyMap = getDistributionListDayBusyMap(_recipient.AddressEntry, 0);
+                    busyMap = getDistributionListDayBusyMap(recipient.AddressEntry, 0);
                 }
-                else if (_recipient.AddressEntry.AddressEntryUserType == Outlook.OlAddressEntryUserType.olExchangeUserAddressEntry)
+                else if (recipient.AddressEntry.AddressEntryUserType == Outlook.OlAddressEntryUserType.olExchangeUserAddressEntry)
                 {
-                    busyMap = getSingleUserDayBusyMap(m_email, _recipient);
+                    busyMap = getSingleUserDayBusyMap(m_email, recipient);
                 }
             }
 

@@ -34,7 +34,7 @@ namespace LorraNo.Shared
             String startString = TimeConverter.dateTimeToAbsoluteString(item.Start);
             // The start value has no such empty-string fallback, so it may reach the page as null.
             String endString = TimeConverter.dateTimeToAbsoluteString(item.End) ?? "";
-            cmdSender.invokeCall("setCurrentEventDatetime", new String[2] { startString, endString });
+            cmdSender.invokeCall(BrowserCmdSender.SET_CURRENT_EVENT_DATE_TIME, new String[2] { startString, endString });
         }
 
         /// <summary>
@@ -54,7 +54,7 @@ namespace LorraNo.Shared
                 startTmp = TimeConverter.dateTimeToAbsoluteString(item.Start);
                 endTmp = TimeConverter.dateTimeToAbsoluteString(item.End);
             }
-            cmdSender.invokeCall("setCurrentEventDatetime", new String[2] { startTmp, endTmp });
+            cmdSender.invokeCall(BrowserCmdSender.SET_CURRENT_EVENT_DATE_TIME, new String[2] { startTmp, endTmp });
         }
 
         /// <summary>
@@ -73,15 +73,15 @@ namespace LorraNo.Shared
                 }
             }
 
-            var md5come = OLUtils.calculateMD5Hash(buffer.ToString());
+            var attendeesMd5 = OLUtils.calculateMD5Hash(buffer.ToString());
             // Removing every attendee is a change too; the empty list hashes as the initial value.
-            if (md5come.Equals(lastAttendeesMd5))
+            if (attendeesMd5.Equals(lastAttendeesMd5))
             {
                 return false;
             }
             else
             {
-                lastAttendeesMd5 = md5come;
+                lastAttendeesMd5 = attendeesMd5;
                 return true;
             }
         }
@@ -91,7 +91,7 @@ namespace LorraNo.Shared
             try
             {
                 String attendees = OLUtils.appointmentItemToString(item);
-                cmdSender.invokeCall("updateCurrentEventAttendees",
+                cmdSender.invokeCall(BrowserCmdSender.UPDATE_CURRENT_EVENT_ATTENDEES,
                     new String[1] { attendees });
             }
             catch (System.Exception e)
@@ -106,23 +106,23 @@ namespace LorraNo.Shared
         /// </summary>
         private String calculateTimeMd5()
         {
-            var md5come = item.Start.ToString()
+            var timeText = item.Start.ToString()
                 + item.End.ToString()
                 + item.AllDayEvent.ToString();
-            return OLUtils.calculateMD5Hash(md5come);
+            return OLUtils.calculateMD5Hash(timeText);
         }
 
         private bool timesChanged()
         {
-            String md5come = calculateTimeMd5();
+            String timeMd5 = calculateTimeMd5();
 
-            if (lastTimeMd5.Equals(md5come))
+            if (lastTimeMd5.Equals(timeMd5))
             {
                 return false;
             }
             else
             {
-                lastTimeMd5 = md5come;
+                lastTimeMd5 = timeMd5;
                 return true;
             }
         }
