@@ -216,19 +216,19 @@ namespace LorraNo.Catalog
             DateTime rStart = getStartDate();
             // This moves back by the start date's day of the month, not evtStart's own day.
             DateTime firstDayOfMonth = evtStart.Date.AddDays(-rStart.Day + 1);
-            DateTime curOccurence;
+            DateTime curOccurrence;
             do
             {
 
-                curOccurence = firstMatchByWeekDayInMonth(firstDayOfMonth, instance, evtStart);
+                curOccurrence = firstMatchByWeekDayInMonth(firstDayOfMonth, instance, evtStart);
                 // Matches outside the pattern range are rejected. The loop still advances by the
                 // month interval.
-                if (curOccurence == match && curOccurence >= rStart && curOccurence < rEnd)
+                if (curOccurrence == match && curOccurrence >= rStart && curOccurrence < rEnd)
                 {
-                    return curOccurence;
+                    return curOccurrence;
                 }
                 firstDayOfMonth = firstDayOfMonth.AddMonths(intervalMonth);
-            } while (curOccurence < rEnd && curOccurence <= match);
+            } while (curOccurrence < rEnd && curOccurrence <= match);
             throw new Exception("No match date found");
         }
 
@@ -244,20 +244,20 @@ namespace LorraNo.Catalog
             DateTime rEnd = getEndDate();
             DateTime rStart = getStartDate();
             DateTime firstDayOfMonth = evtStart.Date.AddDays(-rStart.Day + 1);
-            DateTime curOccurence;
+            DateTime curOccurrence;
 
             do
             {
                 // Unlike the monthly version, the weekday comes from the pattern start rather than
                 // evtStart.
-                curOccurence = firstMatchByWeekDayInMonth(firstDayOfMonth, instance, rStart);
-                if (curOccurence == match && curOccurence >= rStart && curOccurence < rEnd)
+                curOccurrence = firstMatchByWeekDayInMonth(firstDayOfMonth, instance, rStart);
+                if (curOccurrence == match && curOccurrence >= rStart && curOccurrence < rEnd)
                 {
-                    return curOccurence;
+                    return curOccurrence;
                 }
                 // Only the year advances; the month stays at evtStart's month.
                 firstDayOfMonth = firstDayOfMonth.AddYears(intervalYear);
-            } while (curOccurence < rEnd && curOccurence <= match);
+            } while (curOccurrence < rEnd && curOccurrence <= match);
             throw new Exception("No match date found");
         }
 
